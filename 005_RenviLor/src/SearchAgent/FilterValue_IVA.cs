@@ -1,0 +1,311 @@
+using SolleFen.Core;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Windows;
+using System.Xml;
+using VideoOS.Platform;
+using VideoOS.Platform.Search;
+using VideoOS.Platform.Search.FilterValues;
+using VideoOS.Platform.UI;
+
+namespace RenviLor.SearchAgent
+{
+    /// <summary>
+    /// Filter value for the IVA search. It holds the camera map with per-camera search config, the
+    /// status and the single-config option, and round-trips through Serialize and Deserialize.
+    /// </summary>
+    public class FilterValue_IVA : FilterValueBase
+    {
+        #region Private Fields
+
+        private bool _trigger = false;
+
+        #endregion
+
+        bool _isDisabled = false;
+        public bool Value
+        {
+            get { return _trigger; }
+            internal set
+            {
+                // While disabled, the trigger is not stored and the display shows the one-agent
+                // notice instead.
+                if (!IsDisabled)
+                {
+                    int iNofActiveAgents = 0;
+                    _trigger = value;
+                    // Only switching on recounts queued cameras and fires the changed event.
+                    // Switching off leaves DisplayValue and raises nothing.
+                    if (_trigger)
+                    {
+                        if(AvailableCameras.Count > 0)
+                        {
+                            foreach (SearchToupleContainer toup in AvailableCameras.Values)
+                            {
+                                if (toup.IvaSearch.InSearchQueue)
+                                {
+                                    iNofActiveAgents++;
+                                }
+                            }
+                        }
+                    // Example: 1 gives "1 camera selected", 3 gives "3 cameras selected" and 0
+                    // gives "0 camera selected".
+                    DisplayValue = $"{iNofActiveAgents} camera{(iNofActiveAgents > 1 ? "s" : "")} selected";
+                    FireChangedEvent();
+                    }
+                }
+                else
+                {
+                    DisplayValue = "Only 1 Agent supported.";
+                }
+            }
+        }
+
+        public string DisplayValue { get; private set; }
+
+        public bool IsDisabled
+        {
+            get { return _isDisabled; }
+            // The notice replaces DisplayValue on every assignment, including false.
+            set
+            {
+                DisplayValue = "Only 1 Agent supported.";
+                _isDisabled = value;
+            }
+        }
+        public string Status
+        {
+            get; set;
+        }
+
+        internal event Action Updated;
+
+        public Dictionary<Item, SearchToupleContainer> AvailableCameras { get; internal set; }
+
+        public void UpdateFilter(string displayValue)
+        {
+            // ScopeChanged tells consumers the camera set changed. Updated is raised synchronously
+            // on the caller's thread.
+            ScopeChanged = true;
+            DisplayValue = displayValue;
+            Updated?.Invoke();
+        }
+
+        public StatusContainer StatusContainer { get; set; }
+
+        public bool? UseSingleConfig { get; internal set; }
+
+        public byte[] SingleConfig { get; internal set; }
+
+        public bool ScopeChanged { get; internal set; }
+
+        public bool ServicesRunning { get; internal set; }
+
+        public FilterValue_IVA()
+		{
+			DisplayValue = "0 Cameras selected";
+			Status = "Initialized";
+            AvailableCameras = new Dictionary<Item, SearchToupleContainer>();
+            StatusContainer = new StatusContainer();
+            UseSingleConfig = false;
+            ServicesRunning = false;
+        }
+
+		~FilterValue_IVA()
+		{
+
+        }
+
+        public event Action StopEvent;
+
+        public void FireStopRequest()
+        {
+            // Needs a running WPF Application. StopEvent is queued to its UI thread and this
+            // returns at once.
+            Application.Current.Dispatcher.BeginInvoke(StopEvent, null);
+        }
+
+        public override string FallbackDisplayValue()
+		{
+			return DisplayValue;
+		}
+
+		/// <summary>
+		/// Writes a rootless fragment of sibling elements, which Deserialize reads with
+		/// ConformanceLevel.Fragment. Item and MetaItem text is UTF-16 encoded then Base64, so it
+		/// cannot break the markup. Status is written as is. Each camera's SearchConfig must be
+		/// non-null for Convert.ToBase64String.
+		/// </summary>
+		public override string Serialize()
+		{
+			string s = "";
+
+			// Deserialize rejects data without this exact marker, so change both together.
+			s = "<Name>IXDALIN-IVA-FILTER1</Name>";
+			s = s + "<Status>" + Status + "</Status>";
+            s = s + "<UseSingleConfig>" + UseSingleConfig + "</UseSingleConfig>";
+            if(SingleConfig != null) {
+                s = s + "<SingleConfig>" + Convert.ToBase64String(SingleConfig) + "</SingleConfig>";
+            }
+            // Add Available cameras
+            s += "<AvailableCameras>";
+            foreach(KeyValuePair<Item, SearchToupleContainer> cam in AvailableCameras)
+            {
+                var itemBytes = System.Text.Encoding.Unicode.GetBytes(cam.Key.Serialize());
+                // MSItem must come first for each camera, because Deserialize attaches the
+                // following fields to the most recent MSItem.
+                s += "<MSItem>" + Convert.ToBase64String(itemBytes) + "</MSItem>";
+                var itemMeta = System.Text.Encoding.Unicode.GetBytes(cam.Value.MetaItem);
+                s += "<MSItemMeta>" + Convert.ToBase64String(itemMeta) + "</MSItemMeta>";
+                s += "<IsActive>" + cam.Value.IsActive.ToString() + "</IsActive>";
+                s += "<IsEnabled>" + cam.Value.IsEnabled.ToString() + "</IsEnabled>"; 
+                
+                s += "<Search>";
+
+                s += "<Config>" + Convert.ToBase64String(cam.Value.IvaSearch.SearchConfig) + "</Config>";
+                s += "<InSearchQueue>" + cam.Value.IvaSearch.InSearchQueue.ToString() + "</InSearchQueue>";
+
+                s += "</Search>";
+            }
+            s += "</AvailableCameras>";
+            return s;
+		}
+
+		/// <summary>
+		/// Returns false on a wrong marker or any parse or conversion failure. Fields read before
+		/// the failure stay set.
+		/// </summary>
+		public override bool Deserialize(string data)
+		{
+            System.Xml.XmlReaderSettings localNameReaderSettings = new System.Xml.XmlReaderSettings();
+            localNameReaderSettings.ConformanceLevel = System.Xml.ConformanceLevel.Fragment;
+            localNameReaderSettings.IgnoreWhitespace = true;
+            localNameReaderSettings.IgnoreComments = true;
+            var extremelyLocalNameReader = System.Xml.XmlReader.Create(new StringReader(data), localNameReaderSettings);
+
+            try
+            {
+                Item key = null;
+                while (extremelyLocalNameReader.Read())
+                {
+                    if (extremelyLocalNameReader.IsStartElement())
+                    {
+                        switch (extremelyLocalNameReader.Name)
+                        {
+                            case "Name":
+                                extremelyLocalNameReader.Read();
+                                if (extremelyLocalNameReader.Value != "IXDALIN-IVA-FILTER1")
+                                    return false;
+                                break;
+                            case "Status":
+                                extremelyLocalNameReader.Read();
+                                Status = extremelyLocalNameReader.Value;
+                                break;
+                            case "UseSingleConfig":
+                                extremelyLocalNameReader.Read();
+                                UseSingleConfig = Convert.ToBoolean(extremelyLocalNameReader.Value);
+                                break;
+                            case "SingleConfig":
+                                extremelyLocalNameReader.Read();
+                                SingleConfig = Convert.FromBase64String(extremelyLocalNameReader.Value);
+                                break;
+                            case "AvailableCameras":
+                                // Restored cameras replace the current map rather than merging
+                                // into it.
+                                AvailableCameras.Clear();  
+                                using (XmlReader extremelyLocalNameReader1 = extremelyLocalNameReader.ReadSubtree())
+                                {
+                                    while (extremelyLocalNameReader1.Read())
+                                    {
+                                        if (extremelyLocalNameReader1.IsStartElement())
+                                        {
+                                            switch (extremelyLocalNameReader1.Name)
+                                            {
+                                                case "MSItem":
+                                                    extremelyLocalNameReader1.Read();
+                                                    var bas64StringItem = Convert.FromBase64String(extremelyLocalNameReader1.Value);
+                                                    var valueItemDecoded = Encoding.Unicode.GetString(bas64StringItem);
+                                                    var item = Item.Deserialize(valueItemDecoded);
+                                                    // Each camera starts with new config and handler
+                                                    // objects that the following elements fill in. A
+                                                    // repeated item replaces the earlier entry.
+                                                    AvailableCameras[item] = new SearchToupleContainer(new SearchHandlerConfig(), new SearchHandlerIVA(), true);
+                                                    key = item;
+                                                    break;
+                                                case "MSItemMeta":
+                                                    extremelyLocalNameReader1.Read();
+                                                    var bas64StringItemMeta = Convert.FromBase64String(extremelyLocalNameReader1.Value);
+                                                    var valueItemMetaDecoded = Encoding.Unicode.GetString(bas64StringItemMeta);
+                                                    // Fields that appear before any MSItem are ignored.
+                                                    if (key != null)
+                                                    {
+                                                        AvailableCameras[key].MetaItem = valueItemMetaDecoded;
+                                                    }
+                                                    break;
+                                                case "IsActive":
+                                                    extremelyLocalNameReader1.Read();
+                                                    if (key != null)
+                                                    {
+                                                        AvailableCameras[key].IsActive = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                    }
+                                                    break;
+                                                case "IsEnabled":
+                                                    extremelyLocalNameReader1.Read();
+                                                    if (key != null)
+                                                    {
+                                                        AvailableCameras[key].IsEnabled = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                    }
+                                                    break;
+                                                case "Config":
+                                                    extremelyLocalNameReader1.Read();
+                                                    if(key != null)
+                                                    {
+                                                        AvailableCameras[key].IvaSearch.SearchConfig = Convert.FromBase64String(extremelyLocalNameReader1.Value);
+                                                    }
+                                                    break;
+                                                case "InSearchQueue":
+                                                    extremelyLocalNameReader1.Read();
+                                                    if (key != null)
+                                                    {
+                                                        AvailableCameras[key].IvaSearch.InSearchQueue = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                    }
+                                                    break;
+                                                    default:
+                                                    break;
+                                            }
+                                        }
+                                    }                                    
+                                }
+                                break;
+                            default:
+                                // An unknown top-level element is skipped by one extra read.
+                                extremelyLocalNameReader.Read();
+                                break;
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
+        }
+        public event Action<ulong> CancelSearchRequest;
+        internal void CancelSearchRequested(ulong transactionId)
+        {
+            try
+            {
+                // Handler exceptions are swallowed, so a failing subscriber never reaches the
+                // caller.
+                CancelSearchRequest?.Invoke(transactionId);
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+    }
+}
