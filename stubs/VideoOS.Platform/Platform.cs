@@ -1,0 +1,134 @@
+// Stand-in for the VMS SDK (VideoOS.Platform) and the host behind it: written from this project's
+// calls, not the SDK. State lives in the data folder named by VMS_DATA (see README).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace VideoOS.Platform
+{
+    public enum EnvironmentType { Administration, SmartClient }
+
+    public class EnvironmentManager
+    {
+        public static EnvironmentManager Instance { get; } = new EnvironmentManager();
+
+        /// <summary>Set by the host that loads the plug-ins.</summary>
+        public EnvironmentType EnvironmentType { get; set; }
+
+        public void Log(bool isError, string source, string message)
+        {
+            Trace.WriteLine((isError ? "ERROR " : "") + source + ": " + message);
+        }
+    }
+
+    public abstract class PluginDefinition
+    {
+        public abstract Guid Id { get; }
+        public abstract string Name { get; }
+        public abstract string Manufacturer { get; }
+        public abstract string VersionString { get; }
+        public abstract Image Icon { get; }
+        public abstract void Init();
+        public virtual void Close() { }
+        public virtual ICollection<Admin.TabPlugin> TabPlugins => new List<Admin.TabPlugin>();
+    }
+
+    public static class Kind
+    {
+        public static readonly Guid Camera = new Guid("6c3e2b2a-1d1f-4f0e-9a49-0c6a4d7c1a01");
+        public static readonly Guid Metadata = new Guid("6c3e2b2a-1d1f-4f0e-9a49-0c6a4d7c1a02");
+    }
+
+    public class FQID
+    {
+        public Guid Kind { get; set; }
+        public Guid ObjectId { get; set; }
+        public override string ToString() => Kind + "/" + ObjectId;
+    }
+
+    public class Item
+    {
+        public string Name { get; set; }
+        public FQID FQID { get; set; } = new FQID();
+        public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+        internal List<Guid> RelatedIds = new List<Guid>();
+
+        /// <summary>The item as one XML element; the data folder's items.xml holds items in this form.</summary>
+        public string Serialize()
+        {
+            return new XElement("Item", new XAttribute("Id", FQID.ObjectId), new XAttribute("Kind", FQID.Kind), new XAttribute("Name", Name ?? ""),
+                Properties.Select(p => new XElement("Property", new XAttribute("Key", p.Key), new XAttribute("Value", p.Value))),
+                RelatedIds.Select(id => new XElement("Related", new XAttribute("Id", id)))).ToString();
+        }
+
+        public static Item Deserialize(string xml)
+        {
+            return FromElement(XElement.Parse(xml));
+        }
+
+        internal static Item FromElement(XElement e)
+        {
+            var item = new Item
+            {
+                Name = (string)e.Attribute("Name"),
+                FQID = new FQID { ObjectId = (Guid)e.Attribute("Id"), Kind = (Guid)e.Attribute("Kind") },
+                RelatedIds = e.Elements("Related").Select(r => (Guid)r.Attribute("Id")).ToList()
+            };
+            foreach (var p in e.Elements("Property"))
+                item.Properties[(string)p.Attribute("Key")] = (string)p.Attribute("Value");
+            return item;
+        }
+    }
+
+    /// <summary>The data folder named by VMS_DATA.</summary>
+    internal static class DataFolder
+    {
+        public static string Path => Environment.GetEnvironmentVariable("VMS_DATA") ?? "vms-data";
+
+        public static XElement Items => XElement.Load(System.IO.Path.Combine(Path, "items.xml"));
+
+        public static Dictionary<string, string> ReadProperties(string name)
+        {
+            var file = System.IO.Path.Combine(Path, name + ".xml");
+            var result = new Dictionary<string, string>();
+            if (File.Exists(file))
+                foreach (var p in XElement.Load(file).Elements("Property"))
+                    result[(string)p.Attribute("Key")] = (string)p.Attribute("Value");
+            return result;
+        }
+
+        public static void WriteProperties(string name, Dictionary<string, string> properties)
+        {
+            Directory.CreateDirectory(Path);
+            new XElement("Properties", properties.Select(p => new XElement("Property", new XAttribute("Key", p.Key), new XAttribute("Value", p.Value ?? ""))))
+                .Save(System.IO.Path.Combine(Path, name + ".xml"));
+        }
+    }
+
+    /// <summary>Properties a plug-in keeps for an item, stored in the data folder.</summary>
+    public class AssociatedProperties
+    {
+        internal readonly string FileName;
+
+        public AssociatedProperties(Item item, Guid pluginId)
+        {
+            FileName = "associated-" + item.FQID.ObjectId + "-" + pluginId;
+            Properties = DataFolder.ReadProperties(FileName);
+        }
+
+        public Dictionary<string, string> Properties { get; }
+    }
+
+    public class Configuration
+    {
+        public static Configuration Instance { get; } = new Configuration();
+
+        public AssociatedProperties GetAssociatedProperties(Item item, Guid pluginId) => new AssociatedProperties(item, pluginId);
+
+        public void SaveAssociatedProperties(AssociatedProperties properties) => DataFolder.WriteProperties(properties.FileName, properties.Properties);
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using VideoOS.Platform;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixdalin.Tests
+{
+    /// <summary>A data folder of the tests' own, named by VMS_DATA for the whole test run.</summary>
+    static class TestData
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "ixdalin-tests-" + Guid.NewGuid().ToString("N"));
+        public const string Server = "http://localhost/";
+        public static readonly Guid CameraId = Guid.NewGuid(), PlainCameraId = Guid.NewGuid(), MetadataId = Guid.NewGuid();
+
+        static TestData()
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, "items.xml"), $@"<Vms Server=""{Server}"">
+  <Item Id=""{CameraId}"" Kind=""{Kind.Camera}"" Name=""Entrance""><Property Key=""ProductID"" Value=""ixdalin dinion"" /><Related Id=""{MetadataId}"" /></Item>
+  <Item Id=""{PlainCameraId}"" Kind=""{Kind.Camera}"" Name=""Parking""><Property Key=""ProductID"" Value=""Generic"" /></Item>
+  <Item Id=""{MetadataId}"" Kind=""{Kind.Metadata}"" Name=""Entrance metadata"" />
+</Vms>");
+            Environment.SetEnvironmentVariable("VMS_DATA", Folder);
+        }
+
+        public static Item Camera => new Item { Name = "Entrance", FQID = new FQID { Kind = Kind.Camera, ObjectId = CameraId }, Properties = { ["ProductID"] = "ixdalin dinion" } };
+
+        public static Item PlainCamera => new Item { Name = "Parking", FQID = new FQID { Kind = Kind.Camera, ObjectId = PlainCameraId }, Properties = { ["ProductID"] = "Generic" } };
+    }
+}
