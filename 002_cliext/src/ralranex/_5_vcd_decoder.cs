@@ -297,8 +297,8 @@ namespace ralranex
 		/// </summary>
 		public VCDObject getObject(uint id)
 		{
-			ObjectIterator position = m_objMap.find(id);
-			ObjectIterator last = m_objMap.end();
+			cliext.impl.TreeIterator position = m_objMap.find(id);
+			cliext.impl.TreeIterator last = m_objMap.end();
 			if (position.op_Inequality(ref last))
 			{
 				return m_objMap[id];

@@ -1,0 +1,9 @@
+/// <summary>
+/// The decoder assembly's global functions: the default key orderings of its maps.
+/// </summary>
+internal class Module1
+{
+    internal static bool ahu(uint _Left, uint _Right) => _Left < _Right;
+
+    internal static bool ahv(byte _Left, byte _Right) => _Left < _Right;
+}
