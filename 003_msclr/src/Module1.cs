@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using VideoOS.Platform;
 using VideoOS.Platform.Data;
-using VideoOS.Platform.Util;
 using VideoOS.Platform.Login;
 
 internal class Module1
@@ -25,6 +24,15 @@ internal class Module1
 			return new msgw.MsDBWrapper().ValidateSearchRequest(dbAddress, user, pwdHash, salt, uri);
 		}
 		
+		/// <summary>
+		/// Opens the recording of a metadata item (base64 of its serialized form) for the range
+		/// [start, stop]; the handle is what MetadataPlaybackSourceGetNext takes.
+		/// </summary>
+		internal static unsafe void* MetadataPlaybackSourceCreate(std.basic_string* item, _SYSTEMTIME* start, _SYSTEMTIME* stop)
+		{
+			return new msgw.MsDBWrapper().MetadataPlaybackSourceCreate(item, start, stop);
+		}
+
 		/// <summary>
 		/// The handle must come from GCHandle.ToIntPtr on a MetadataPlaybackSource; any other
 		/// pointer makes FromIntPtr or the cast throw.

@@ -102,7 +102,7 @@ public class MsDBWrapper
 	public static string _item;
 	public static DateTime stopFetch = new DateTime(0);
 
-	public StdinReader reader;
+	public static StdinReader reader;
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsInitialized()
@@ -117,6 +117,110 @@ public class MsDBWrapper
 	{
 		_mdps = null;
 		_mdpData = null;
+	}
+
+	// IV of the password's encryption, as the Smart Client plug-in sets it.
+	private static readonly Guid PasswordIV = new Guid("7E29BB10-0947-4856-9448-C79A3A4680EC");
+
+	private static unsafe string ToManaged(std.basic_string* s)
+	{
+		return s == null || s->size() == 0 ? "" : new string(s->c_str(), 0, s->size(), System.Text.Encoding.UTF8);
+	}
+
+	private static string FromBase64(string value)
+	{
+		return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
+	}
+
+	private static unsafe DateTime ToDateTime(_SYSTEMTIME* t)
+	{
+		return new DateTime(t->wYear, t->wMonth, t->wDay, t->wHour, t->wMinute, t->wSecond, t->wMilliseconds, DateTimeKind.Utc);
+	}
+
+	/// <summary>
+	/// Decodes the user and server URI (base64) and the password (base64, encrypted with the
+	/// startup id) that the plug-in passes, logs in to the VMS and starts reading the session ids
+	/// written for the startup id.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool Init(MSDBClass* dbAddress, std.basic_string* user, std.basic_string* pwdHash, [MarshalAs(UnmanagedType.U1)] bool type, std.basic_string* uri, std.basic_string* sessionID)
+	{
+		string startupID = ToManaged(sessionID);
+		try
+		{
+			string password = "";
+			if (ToManaged(pwdHash) != "")
+			{
+				VideoOS.Platform.License.CryptoHelper helper = new VideoOS.Platform.License.CryptoHelper(
+					VideoOS.Platform.License.CryptoHelper.CreateSymmetricAlgorithmConfigurationXml(VideoOS.Platform.License.EncryptionAlgorithm.Triplesec,
+						new Guid(startupID).ToByteArray(), PasswordIV.ToByteArray(), VideoOS.Platform.License.CompressionType.Default));
+				password = helper.DecryptStringData(Convert.FromBase64String(ToManaged(pwdHash)));
+			}
+			_isLoggedIn = new TorviRix.MilestoneLogin("msgw").EasyLogin(FromBase64(ToManaged(uri)), FromBase64(ToManaged(user)), password, type);
+		}
+		catch (Exception)
+		{
+			_isLoggedIn = false;
+		}
+		if (!_isLoggedIn)
+		{
+			return false;
+		}
+		if (reader == null)
+		{
+			reader = new StdinReader(startupID);
+		}
+		_isInit = true;
+		return true;
+	}
+
+	/// <summary>
+	/// Accepts a request only after Init, and only when its salt is the session id last written
+	/// for the startup id.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool ValidateSearchRequest(MSDBClass* dbAddress, std.basic_string* user, std.basic_string* pwdHash, std.basic_string* salt, std.basic_string* uri)
+	{
+		return _isInit && reader != null && reader.CompareSessionId(ToManaged(salt));
+	}
+
+	public unsafe void* MetadataPlaybackSourceCreate(std.basic_string* item, _SYSTEMTIME* start, _SYSTEMTIME* stop)
+	{
+		VideoOS.Platform.Item metaItem = VideoOS.Platform.Item.Deserialize(FromBase64(ToManaged(item)));
+		_item = metaItem.Name;
+		_mdps = new VideoOS.Platform.Data.MetadataPlaybackSource(metaItem);
+		_mdps.Init();
+		_mdps.GoTo(ToDateTime(start), "Forward");
+		stopFetch = ToDateTime(stop);
+		return GCHandle.ToIntPtr(GCHandle.Alloc(_mdps)).ToPointer();
+	}
+
+	/// <summary>
+	/// Hands back the next packet's time and VCD bytes, or sets lastPacket when there is none
+	/// left or it lies past stopFetch.
+	/// </summary>
+	public unsafe void MetadataPlaybackSourceGetNext(VideoOS.Platform.Data.MetadataPlaybackSource source, _SYSTEMTIME* syst, std.basic_string* outvcdData, bool* lastPacket, std.basic_string* itemName)
+	{
+		_mdps = source;
+		_mdpData = source.GetNext();
+		if (_mdpData == null || _mdpData.DateTime > stopFetch)
+		{
+			*lastPacket = true;
+			return;
+		}
+		DateTime t = _mdpData.DateTime;
+		*syst = new _SYSTEMTIME { wYear = (ushort)t.Year, wMonth = (ushort)t.Month, wDayOfWeek = (ushort)t.DayOfWeek, wDay = (ushort)t.Day, wHour = (ushort)t.Hour, wMinute = (ushort)t.Minute, wSecond = (ushort)t.Second, wMilliseconds = (ushort)t.Millisecond };
+		byte[] vcd = TorviRix.MetadataExtractor.GetVCData(_mdpData.Content.GetMetadataString()) ?? new byte[0];
+		fixed (byte* p = vcd)
+		{
+			outvcdData->assign((sbyte*)p, vcd.Length);
+		}
+		byte[] name = System.Text.Encoding.UTF8.GetBytes(_item ?? "");
+		fixed (byte* p = name)
+		{
+			itemName->assign((sbyte*)p, name.Length);
+		}
+		*lastPacket = false;
 	}
 }
 }
