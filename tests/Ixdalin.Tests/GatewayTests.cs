@@ -69,14 +69,6 @@ namespace Ixdalin.Tests
             _fixture = fixture;
         }
 
-        static bool Eventually(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void StreamServerLogsIn()
         {
@@ -89,10 +81,10 @@ namespace Ixdalin.Tests
         {
             Assert.False(Gateway.Validate("first"));
             _fixture.Write(_fixture.Startup + ":first");
-            Assert.True(Eventually(() => Gateway.Validate("first")));
+            Assert.True(TestData.Eventually(() => Gateway.Validate("first")));
             _fixture.Write(Guid.NewGuid() + ":other");
             _fixture.Write(_fixture.Startup + ":second");
-            Assert.True(Eventually(() => Gateway.Validate("second")));
+            Assert.True(TestData.Eventually(() => Gateway.Validate("second")));
             Assert.False(Gateway.Validate("other"));
             Assert.False(Gateway.Validate("first"));
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using System.IO;
 using VideoOS.Platform;
 
@@ -22,6 +24,15 @@ namespace Ixdalin.Tests
   <Item Id=""{MetadataId}"" Kind=""{Kind.Metadata}"" Name=""Entrance metadata"" />
 </Vms>");
             Environment.SetEnvironmentVariable("VMS_DATA", Folder);
+        }
+
+        /// <summary>Waits up to ten seconds for a condition that another thread or process makes true.</summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 10000)
+                Thread.Sleep(20);
+            return condition();
         }
 
         public static Item Camera => new Item { Name = "Entrance", FQID = new FQID { Kind = Kind.Camera, ObjectId = CameraId }, Properties = { ["ProductID"] = "ixdalin dinion" } };
