@@ -66,3 +66,57 @@ namespace VideoOS.Platform.Data
         public MetadataPlaybackData GetNext() => _next < _packets.Count ? _packets[_next++] : null;
     }
 }
+
+namespace VideoOS.Platform.Data
+{
+    public class BitmapData
+    {
+        readonly System.Drawing.Bitmap _bitmap;
+
+        internal BitmapData(System.Drawing.Bitmap bitmap)
+        {
+            _bitmap = bitmap;
+        }
+
+        public System.Drawing.Bitmap GetBitmap() => _bitmap;
+    }
+
+    public class BitmapDataResult
+    {
+        public BitmapData BitmapData { get; set; }
+    }
+
+    /// <summary>
+    /// Camera images: a plain stand-in for the recording server and its decoder, which hands out a
+    /// blank image of the requested size for any time.
+    /// </summary>
+    public class BitmapVideoSource
+    {
+        readonly Item _item;
+        bool _keepAspectRatio;
+
+        public BitmapVideoSource(Item item)
+        {
+            _item = item;
+        }
+
+        public int Width { get; set; } = 320;
+        public int Height { get; set; } = 240;
+
+        public void SetKeepAspectRatio(bool keepAspectRatio, bool fill) => _keepAspectRatio = keepAspectRatio;
+
+        public void Init()
+        {
+        }
+
+        public object GetNearest(DateTime time)
+        {
+            int height = _keepAspectRatio ? Width * 3 / 4 : Height;
+            return new BitmapData(new System.Drawing.Bitmap(Math.Max(1, Width), Math.Max(1, height)));
+        }
+
+        public void Close()
+        {
+        }
+    }
+}

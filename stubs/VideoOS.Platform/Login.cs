@@ -7,6 +7,16 @@ using VideoOS.Platform.SDK.Platform;
 
 namespace VideoOS.Platform.Login
 {
+    /// <summary>How the user is signed in to a VMS.</summary>
+    public class LoginSettings
+    {
+        public Uri Uri { get; set; }
+        public NetworkCredential NetworkCredential { get; set; }
+        public bool IsBasicUser { get; set; }
+        public string UserName { get; set; }
+        public string FullyQualifiedUserName { get; set; }
+    }
+
     public static class Util
     {
         public static CredentialCache BuildCredentialCache(Uri uri, string user, string password, string authType)

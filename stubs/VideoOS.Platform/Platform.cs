@@ -35,6 +35,9 @@ namespace VideoOS.Platform
         public abstract void Init();
         public virtual void Close() { }
         public virtual ICollection<Admin.TabPlugin> TabPlugins => new List<Admin.TabPlugin>();
+        public virtual IEnumerable<Search.SearchAgentPlugin> SearchAgentPlugins => new List<Search.SearchAgentPlugin>();
+        public virtual IEnumerable<Search.SearchUserControlsPlugin> SearchUserControlsPlugins => new List<Search.SearchUserControlsPlugin>();
+        public virtual System.Collections.ObjectModel.Collection<Client.SettingsPanelPlugin> SettingsPanelPlugins => new System.Collections.ObjectModel.Collection<Client.SettingsPanelPlugin>();
     }
 
     public static class Kind
@@ -43,10 +46,24 @@ namespace VideoOS.Platform
         public static readonly Guid Metadata = new Guid("6c3e2b2a-1d1f-4f0e-9a49-0c6a4d7c1a02");
     }
 
+    public enum HasRelated { None, Partial }
+
+    /// <summary>The signed-in user of the VMS an item comes from.</summary>
+    public class UserContext
+    {
+        public IEnumerable<Login.LoginSettings> LoginSettings { get; set; } = new List<Login.LoginSettings>();
+    }
+
+    public class ServerId
+    {
+        public UserContext UserContext { get; set; } = new UserContext();
+    }
+
     public class FQID
     {
         public Guid Kind { get; set; }
         public Guid ObjectId { get; set; }
+        public ServerId ServerId { get; set; } = new ServerId();
         public override string ToString() => Kind + "/" + ObjectId;
     }
 
@@ -56,6 +73,15 @@ namespace VideoOS.Platform
         public FQID FQID { get; set; } = new FQID();
         public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
         internal List<Guid> RelatedIds = new List<Guid>();
+
+        /// <summary>Partial when the item names related items (see GetRelated).</summary>
+        public HasRelated HasRelated => RelatedIds.Count > 0 ? HasRelated.Partial : HasRelated.None;
+
+        /// <summary>The items of the data folder that this item names as related.</summary>
+        public List<Item> GetRelated()
+        {
+            return DataFolder.Items.Elements("Item").Select(FromElement).Where(i => RelatedIds.Contains(i.FQID.ObjectId)).ToList();
+        }
 
         /// <summary>The item as one XML element; the data folder's items.xml holds items in this form.</summary>
         public string Serialize()
@@ -81,6 +107,31 @@ namespace VideoOS.Platform
             foreach (var p in e.Elements("Property"))
                 item.Properties[(string)p.Attribute("Key")] = (string)p.Attribute("Value");
             return item;
+        }
+    }
+
+    public enum ThemeType { Light, Dark }
+
+    public class Theme
+    {
+        public Color BackgroundColor { get; set; } = Color.White;
+        public ThemeType ThemeType { get; set; } = ThemeType.Light;
+    }
+
+    /// <summary>The Smart Client's UI: its theme and its UI thread.</summary>
+    public class ClientControl
+    {
+        public static ClientControl Instance { get; } = new ClientControl();
+
+        public Theme Theme { get; } = new Theme();
+
+        public void CallOnUiThread(Action action)
+        {
+            var application = System.Windows.Application.Current;
+            if (application == null)
+                action();
+            else
+                application.Dispatcher.Invoke(action);
         }
     }
 

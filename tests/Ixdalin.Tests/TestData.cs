@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using VideoOS.Platform;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +36,9 @@ namespace Ixdalin.Tests
                 Thread.Sleep(20);
             return condition();
         }
+
+        /// <summary>An item as the data folder holds it, with its relations.</summary>
+        public static Item FromData(Guid id) => Item.Deserialize(XElement.Load(Path.Combine(Folder, "items.xml")).Elements().Single(e => (Guid)e.Attribute("Id") == id).ToString());
 
         public static Item Camera => new Item { Name = "Entrance", FQID = new FQID { Kind = Kind.Camera, ObjectId = CameraId }, Properties = { ["ProductID"] = "ixdalin dinion" } };
 

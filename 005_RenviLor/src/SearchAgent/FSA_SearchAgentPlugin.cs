@@ -1,6 +1,5 @@
 using System;
 using VideoOS.Platform.Client;
-using VideoOS.Platform.Messaging;
 using System.Collections.Generic;
 using RenviLor.Client;
 using TorviRix;
@@ -8,7 +7,6 @@ using VideoOS.Platform.Search.FilterValues;
 using VideoOS.Platform.Search;
 using VideoOS.Platform.Search.FilterCategories;
 using SolleFen.Core;
-using SolleFen.Common;
 using System.Management;
 using VideoOS.Platform;
 using System.Windows;

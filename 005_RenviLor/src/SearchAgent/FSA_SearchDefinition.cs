@@ -22,7 +22,6 @@ namespace RenviLor.SearchAgent
     using VideoOS.Platform.Search;
     using VideoOS.Platform.Search.Errors;
     using VideoOS.Platform.Search.FilterValues;
-    using VideoOS.Platform.Search.Results;
 
     public class FSA_SearchDefinition : SearchDefinition
     {
@@ -424,7 +423,7 @@ namespace RenviLor.SearchAgent
                             TorviRix.Loging.SendLog(false, "  - has EnableFS Key FALSE", ref FSA_PluginDefinition.LogFile, "SearchDefinition");
                         }
                         
-                        ivaFilterCameras.Add(item, new SearchToupleContainer(new SearchHandlerConfig(), new SearchHandlerIVA(), IVAEnabled, IVAMetaItem));
+                        ivaFilterCameras.Add(item, new SearchToupleContainer(new SearchHandlerConfig(CancellationToken.None), new SearchHandlerIVA(CancellationToken.None), IVAEnabled, IVAMetaItem));
                     }
                 }
 
@@ -654,7 +653,7 @@ namespace RenviLor.SearchAgent
                 {
                     DateTime startTime;
                     DateTime stopTime;
-                    FSA_SearchFilter_IVA.GetMetadataConfig(item, this.SearchScope.From, this.SearchScope.To, out startTime, out stopTime, IGNORE: false);
+                    FSA_SearchFilter_IVA.GetMetadataConfig(item, this.SearchScope.From, this.SearchScope.To, out startTime, out stopTime, getConfig: false);
                     Loging.SendLog(false, "- " + item.Name + ": Search scope: " + this.SearchScope.From + " - " + this.SearchScope.To + " VCD TimeRange: " + startTime + " - " + stopTime, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
 
                     if (startTime != DateTime.MinValue && stopTime != DateTime.MaxValue && startTime < stopTime)

@@ -8,7 +8,6 @@ using System.Xml;
 using VideoOS.Platform;
 using VideoOS.Platform.Search;
 using VideoOS.Platform.Search.FilterValues;
-using VideoOS.Platform.UI;
 
 namespace RenviLor.SearchAgent
 {
@@ -231,7 +230,7 @@ namespace RenviLor.SearchAgent
                                                     // Each camera starts with new config and handler
                                                     // objects that the following elements fill in. A
                                                     // repeated item replaces the earlier entry.
-                                                    AvailableCameras[item] = new SearchToupleContainer(new SearchHandlerConfig(), new SearchHandlerIVA(), true);
+                                                    AvailableCameras[item] = new SearchToupleContainer(new SearchHandlerConfig(System.Threading.CancellationToken.None), new SearchHandlerIVA(System.Threading.CancellationToken.None), true, "");
                                                     key = item;
                                                     break;
                                                 case "MSItemMeta":
