@@ -26,10 +26,6 @@ static unsafe class Program
         return s;
     }
 
-    static string ManagedString(std.basic_string* s) => new string(s->c_str(), 0, s->size(), Encoding.UTF8);
-
-    static _SYSTEMTIME SystemTime(DateTime t) => new _SYSTEMTIME { wYear = (ushort)t.Year, wMonth = (ushort)t.Month, wDay = (ushort)t.Day, wHour = (ushort)t.Hour, wMinute = (ushort)t.Minute, wSecond = (ushort)t.Second, wMilliseconds = (ushort)t.Millisecond };
-
     static int Main(string[] args)
     {
         string user = "", password = "", uri = "", startup = "";
@@ -80,8 +76,8 @@ static unsafe class Program
                 string url = HttpUtility.UrlDecode(request[1]);
                 string item = url.Split(new[] { "&item=" }, StringSplitOptions.None)[1].Split(new[] { "&salt=" }, StringSplitOptions.None)[0];
                 string salt = url.Split(new[] { "&salt=" }, StringSplitOptions.None)[1];
-                _SYSTEMTIME start = SystemTime(DateTime.Parse(request[2], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal));
-                _SYSTEMTIME stop = SystemTime(DateTime.Parse(request[3], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal));
+                _SYSTEMTIME start = msgw.MsDBWrapper.ToSystemTime(DateTime.Parse(request[2], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal));
+                _SYSTEMTIME stop = msgw.MsDBWrapper.ToSystemTime(DateTime.Parse(request[3], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal));
                 lock (Serving)
                 {
                     if (!Module1.ValidateSearchRequest(db, null, null, NativeString(salt), NativeString(url)))
@@ -101,8 +97,7 @@ static unsafe class Program
                             break;
                         byte[] data = new byte[vcd->size()];
                         Marshal.Copy((IntPtr)vcd->c_str(), data, 0, data.Length);
-                        var at = new DateTime(time.wYear, time.wMonth, time.wDay, time.wHour, time.wMinute, time.wSecond, time.wMilliseconds, DateTimeKind.Utc);
-                        writer.WriteLine("PKT " + at.ToString("o") + " " + Convert.ToBase64String(data));
+                        writer.WriteLine("PKT " + msgw.MsDBWrapper.ToDateTime(&time).ToString("o") + " " + Convert.ToBase64String(data));
                     }
                     GCHandle.FromIntPtr((IntPtr)handle).Free();
                     std.basic_string.Destroy(vcd);

@@ -22,7 +22,7 @@ namespace Ixdalin.Tests
         [Fact]
         public void SavedSearchFilterIsRestored()
         {
-            var camera = TestData.FromData(TestData.CameraId);
+            var camera = TestData.Camera;
             var meta = TestData.FromData(TestData.MetadataId);
             var saved = new FilterValue_IVA { Status = "Searching", UseSingleConfig = true, SingleConfig = new byte[] { 7, 8 } };
             var container = Queued(true);
@@ -74,7 +74,7 @@ namespace Ixdalin.Tests
             var packets = new[] { Vcd.Packet(Vcd.Object(1, 0, 0, 9, 9, 4, "Person")), Vcd.Packet(), Vcd.Packet(Vcd.Config(config)), Vcd.Packet(Vcd.Config(new byte[] { 9 })) };
             File.WriteAllText(Path.Combine(TestData.Folder, "metadata-" + TestData.MetadataId + ".xml"), "<Recording>" + string.Concat(packets.Select((p, i) =>
                 $"<Packet Time='2026-12-01T10:0{i}:00Z'><m><OriginalData>{Convert.ToBase64String(p)}</OriginalData></m></Packet>")) + "</Recording>");
-            var camera = TestData.FromData(TestData.CameraId);
+            var camera = TestData.Camera;
             var t0 = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
 
             Assert.Null(FSA_SearchFilter_IVA.GetMetadataConfig(camera, t0.AddHours(-1), t0.AddHours(1), out var first, out var last, false));

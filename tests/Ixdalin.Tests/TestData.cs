@@ -40,8 +40,8 @@ namespace Ixdalin.Tests
         /// <summary>An item as the data folder holds it, with its relations.</summary>
         public static Item FromData(Guid id) => Item.Deserialize(XElement.Load(Path.Combine(Folder, "items.xml")).Elements().Single(e => (Guid)e.Attribute("Id") == id).ToString());
 
-        public static Item Camera => new Item { Name = "Entrance", FQID = new FQID { Kind = Kind.Camera, ObjectId = CameraId }, Properties = { ["ProductID"] = "ixdalin dinion" } };
+        public static Item Camera => FromData(CameraId);
 
-        public static Item PlainCamera => new Item { Name = "Parking", FQID = new FQID { Kind = Kind.Camera, ObjectId = PlainCameraId }, Properties = { ["ProductID"] = "Generic" } };
+        public static Item PlainCamera => FromData(PlainCameraId);
     }
 }

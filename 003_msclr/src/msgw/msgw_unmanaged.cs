@@ -132,9 +132,14 @@ public class MsDBWrapper
 		return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
 	}
 
-	private static unsafe DateTime ToDateTime(_SYSTEMTIME* t)
+	internal static unsafe DateTime ToDateTime(_SYSTEMTIME* t)
 	{
 		return new DateTime(t->wYear, t->wMonth, t->wDay, t->wHour, t->wMinute, t->wSecond, t->wMilliseconds, DateTimeKind.Utc);
+	}
+
+	internal static _SYSTEMTIME ToSystemTime(DateTime t)
+	{
+		return new _SYSTEMTIME { wYear = (ushort)t.Year, wMonth = (ushort)t.Month, wDayOfWeek = (ushort)t.DayOfWeek, wDay = (ushort)t.Day, wHour = (ushort)t.Hour, wMinute = (ushort)t.Minute, wSecond = (ushort)t.Second, wMilliseconds = (ushort)t.Millisecond };
 	}
 
 	/// <summary>
@@ -208,8 +213,7 @@ public class MsDBWrapper
 			*lastPacket = true;
 			return;
 		}
-		DateTime t = _mdpData.DateTime;
-		*syst = new _SYSTEMTIME { wYear = (ushort)t.Year, wMonth = (ushort)t.Month, wDayOfWeek = (ushort)t.DayOfWeek, wDay = (ushort)t.Day, wHour = (ushort)t.Hour, wMinute = (ushort)t.Minute, wSecond = (ushort)t.Second, wMilliseconds = (ushort)t.Millisecond };
+		*syst = ToSystemTime(_mdpData.DateTime);
 		byte[] vcd = TorviRix.MetadataExtractor.GetVCData(_mdpData.Content.GetMetadataString()) ?? new byte[0];
 		fixed (byte* p = vcd)
 		{
