@@ -135,6 +135,8 @@ public unsafe struct C_VCDLayerDecoder_RTP
             error = 2;
             return TagError;
         }
+        if (tag == TagEnd || tag == TagError)
+            return Next(rec);
         *rec = default(VCD_Record);
         switch (tag)
         {
@@ -207,12 +209,12 @@ public unsafe struct CVCD_Config
     {
         _cursor = new VCD_Cursor(data, length);
         ruleCount = _cursor.U8();
-        VCD_Record rec;
+        VCD_Record rule, primitive;
         for (int r = 0; r < ruleCount && _cursor.ok; r++)
         {
-            NextRule(&rec);
-            for (uint p = 0; p < rec.value && _cursor.ok; p++)
-                NextPrimitive(&rec);
+            NextRule(&rule);
+            for (uint p = 0; p < rule.value && _cursor.ok; p++)
+                NextPrimitive(&primitive);
         }
         bool ok = _cursor.ok && _cursor.left == 0 && data != null;
         _cursor = new VCD_Cursor(data, length);

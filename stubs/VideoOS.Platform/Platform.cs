@@ -101,7 +101,7 @@ namespace VideoOS.Platform
             var item = new Item
             {
                 Name = (string)e.Attribute("Name"),
-                FQID = new FQID { ObjectId = (Guid)e.Attribute("Id"), Kind = (Guid)e.Attribute("Kind") },
+                FQID = new FQID { ObjectId = (Guid)e.Attribute("Id"), Kind = (Guid)e.Attribute("Kind"), ServerId = new ServerId { UserContext = new UserContext { LoginSettings = DataFolder.SignedIn() } } },
                 RelatedIds = e.Elements("Related").Select(r => (Guid)r.Attribute("Id")).ToList()
             };
             foreach (var p in e.Elements("Property"))
@@ -141,6 +141,17 @@ namespace VideoOS.Platform
         public static string Path => Environment.GetEnvironmentVariable("VMS_DATA") ?? "vms-data";
 
         public static XElement Items => XElement.Load(System.IO.Path.Combine(Path, "items.xml"));
+
+        /// <summary>The current user, with no password, signed in to the data folder's VMS (its Server); none without one.</summary>
+        public static List<Login.LoginSettings> SignedIn()
+        {
+            var server = File.Exists(System.IO.Path.Combine(Path, "items.xml")) ? (string)Items.Attribute("Server") : null;
+            var user = Environment.UserName;
+            return server == null ? new List<Login.LoginSettings>() : new List<Login.LoginSettings>
+            {
+                new Login.LoginSettings { Uri = new Uri(server), NetworkCredential = new System.Net.NetworkCredential(user, ""), UserName = user, FullyQualifiedUserName = Environment.UserDomainName + "\\" + user }
+            };
+        }
 
         public static Dictionary<string, string> ReadProperties(string name)
         {

@@ -56,7 +56,17 @@ static unsafe class Program
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                ThreadPool.QueueUserWorkItem(_ => Serve(db, client));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        Serve(db, client);
+                    }
+                    catch (IOException)
+                    {
+                        // The client went away: only its own request ends.
+                    }
+                });
             }
         }) { IsBackground = true }.Start();
         Console.Error.WriteLine("vcdssms: listening on port " + port);

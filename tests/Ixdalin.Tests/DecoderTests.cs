@@ -11,6 +11,7 @@ namespace Ixdalin.Tests
         static readonly byte[] TwoObjects = Vcd.Packet(
             Vcd.Object(7, 1000, 2000, 3000, 4000, 0b0101, "Person"),
             Vcd.Object(3, 0, 0, 10000, 10000, 0b1000, "Car"),
+            new byte[] { 0, 0, 1, 7, 0xFF, 0, 0, 9, 0, 0 },
             Vcd.Event(2, 7, 1, "Door line"),
             Vcd.Counter(4, 12, "Visitors"));
 
@@ -79,17 +80,17 @@ namespace Ixdalin.Tests
         [Fact]
         public void DecodesARuleConfiguration()
         {
-            var config = Vcd.VcaConfig(Vcd.Rule(0, 1, "Door line", 5), Vcd.Rule(3, 2, "Lobby", 6));
+            var config = Vcd.VcaConfig(Vcd.Rule(0, 1, "Door line", 5), Vcd.Rule(3, 2, "Lobby", 6, 7));
             using (var decoder = new CVCDDecoder())
             {
                 Assert.True(decoder.decodeRuleConfig(MetadataExtractor.GetRuleConfig(config)));
                 Assert.Equal(new byte[] { 0, 3 }, decoder.getRules().Keys.ToArray());
                 var lobby = decoder.getRules()[3];
                 Assert.Equal((3u, (byte)2, "Loitering", "Lobby"), (lobby.m_ruleNumber, lobby.m_ruleType, lobby.m_ruleTypeName, lobby.m_ruleName));
-                var line = lobby.getPrmitive().Single();
-                Assert.Equal("line 6", line.m_primitiveName);
+                Assert.Equal(new[] { "line 6", "line 7" }, lobby.getPrmitive().Select(p => p.m_primitiveName));
+                var line = lobby.getPrmitive()[0];
                 Assert.Equal(new[] { new KeyValuePair<double, double>(0, 0), new KeyValuePair<double, double>(1, 1) }, line.getPoints());
-                Assert.Equal(new byte[] { 5, 6 }, decoder.getPrimitives().Keys.ToArray());
+                Assert.Equal(new byte[] { 5, 6, 7 }, decoder.getPrimitives().Keys.ToArray());
 
                 Assert.False(decoder.decodeRuleConfig(new byte[] { 2, 0, 1, 200 }));
                 Assert.False(decoder.decodeRuleConfig(null));

@@ -138,6 +138,29 @@ namespace Ixdalin.Tests
         }
 
         [Fact]
+        public void AClientThatGoesAwayEndsOnlyItsOwnRequest()
+        {
+            var longRecording = new Item { Name = "Long recording", FQID = new FQID { Kind = Kind.Metadata, ObjectId = Guid.NewGuid() } };
+            var packet = Convert.ToBase64String(Vcd.Packet(Vcd.Object(1, 0, 0, 10, 10, 4, "Person")));
+            File.WriteAllText(Path.Combine(TestData.Folder, "metadata-" + longRecording.FQID.ObjectId + ".xml"), "<Recording>" + string.Concat(Enumerable.Range(0, 20000).Select(i =>
+                $"<Packet Time='{From.AddMilliseconds(i):o}'><m><OriginalData>{packet}</OriginalData></m></Packet>")) + "</Recording>");
+            foreach (var item in new[] { longRecording, _standIns.Device, longRecording, _standIns.Device })
+                using (var client = new TcpClient("localhost", _standIns.ProxyPort))
+                {
+                    var url = Uri.EscapeDataString("msdb://localhost&item=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(item.Serialize())) + "&salt=" + _standIns.Session);
+                    var request = Encoding.ASCII.GetBytes("FETCH " + url + " " + From.ToString("o") + " " + From.AddMinutes(1).ToString("o") + "\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    if (item == longRecording)
+                    {
+                        client.GetStream().Read(new byte[1000], 0, 1000);
+                        continue;
+                    }
+                    var lines = new StreamReader(client.GetStream()).ReadToEnd().Split('\n');
+                    Assert.Equal(new[] { "PKT", "PKT", "PKT", "PKT", "END", "" }, lines.Select(l => l.Split(' ')[0]));
+                }
+        }
+
+        [Fact]
         public void NoServerRaisesAnError()
         {
             var wrapper = new FSSClientWrapper("localhost:" + StandInsFixture.FreePort(), "localhost:" + _standIns.ProxyPort);

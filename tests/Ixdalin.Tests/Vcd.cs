@@ -26,9 +26,10 @@ namespace Ixdalin.Tests
 
         public static byte[] Config(byte[] vcaConfig) => Record(4, vcaConfig);
 
-        /// <summary>A rule with one primitive of two points.</summary>
-        public static byte[] Rule(byte number, byte type, string name, byte primitiveId) =>
-            Join(new[] { number, type }, Text(name), new byte[] { 1, primitiveId, 2 }, Text("line " + primitiveId), new byte[] { 2 }, U16(0), U16(0), U16(10000), U16(10000));
+        /// <summary>A rule with one primitive of two points per id.</summary>
+        public static byte[] Rule(byte number, byte type, string name, params byte[] primitiveIds) =>
+            Join(new[] { number, type }, Text(name), new[] { (byte)primitiveIds.Length },
+                primitiveIds.SelectMany(id => Join(new byte[] { id, 2 }, Text("line " + id), new byte[] { 2 }, U16(0), U16(0), U16(10000), U16(10000))));
 
         /// <summary>A VCA config: header, a first block, then the rule configuration as GetRuleConfig finds it.</summary>
         public static byte[] VcaConfig(params byte[][] rules)
