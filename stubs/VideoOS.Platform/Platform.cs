@@ -98,10 +98,11 @@ namespace VideoOS.Platform
 
         internal static Item FromElement(XElement e)
         {
+            var vms = e.Parent ?? (File.Exists(System.IO.Path.Combine(DataFolder.Path, "items.xml")) ? DataFolder.Items : null);
             var item = new Item
             {
                 Name = (string)e.Attribute("Name"),
-                FQID = new FQID { ObjectId = (Guid)e.Attribute("Id"), Kind = (Guid)e.Attribute("Kind"), ServerId = new ServerId { UserContext = new UserContext { LoginSettings = DataFolder.SignedIn() } } },
+                FQID = new FQID { ObjectId = (Guid)e.Attribute("Id"), Kind = (Guid)e.Attribute("Kind"), ServerId = new ServerId { UserContext = new UserContext { LoginSettings = DataFolder.SignedIn(vms) } } },
                 RelatedIds = e.Elements("Related").Select(r => (Guid)r.Attribute("Id")).ToList()
             };
             foreach (var p in e.Elements("Property"))
@@ -142,10 +143,10 @@ namespace VideoOS.Platform
 
         public static XElement Items => XElement.Load(System.IO.Path.Combine(Path, "items.xml"));
 
-        /// <summary>The current user, with no password, signed in to the data folder's VMS (its Server); none without one.</summary>
-        public static List<Login.LoginSettings> SignedIn()
+        /// <summary>The current user, with no password, signed in to the VMS of items.xml's root (its Server); none without one.</summary>
+        public static List<Login.LoginSettings> SignedIn(XElement vms)
         {
-            var server = File.Exists(System.IO.Path.Combine(Path, "items.xml")) ? (string)Items.Attribute("Server") : null;
+            var server = (string)vms?.Attribute("Server");
             var user = Environment.UserName;
             return server == null ? new List<Login.LoginSettings>() : new List<Login.LoginSettings>
             {
