@@ -73,9 +73,9 @@ namespace SolleFen.Core
             }
             try
             {
-                // A cancel that arrives after the start call returns here, before waiting on the
-                // task, and never sets SearchResult.
-                if (CancellationPending) { e.Cancel = true; return; }
+                // A cancel that arrives after the start call waits for the started search and
+                // cancels it on the server, without setting SearchResult.
+                if (CancellationPending) { e.Cancel = true; task.Result.Cancel(); return; }
                 task.Wait();
                 SearchResult = task.Result;
                 SearchHandler.transactionID = SearchResult.m_transactionID;

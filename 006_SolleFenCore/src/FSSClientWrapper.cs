@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Web;
 using FSS;
 
@@ -147,6 +148,9 @@ namespace SolleFen.Core
             return false;
         }
 
+        // Runs exclusive of WorkDone, so no client is disconnected between being handed to a new
+        // worker and that worker being pooled.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool SearchAsync(string server, string scheme, long globalCamId, string username, string encodedPassword,
             string salt, string loginUri, string item, DateTimeOffset startTime,
             DateTimeOffset endTime, ASearchHandler searchHandler, byte[] config)
@@ -198,6 +202,7 @@ namespace SolleFen.Core
         }
 
         public event Action<bool> SearchWorkDone;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void WorkDone(object sender, RunWorkerCompletedEventArgs e)
         {
             var worker = sender as AsyncSearchWorker;
@@ -205,9 +210,11 @@ namespace SolleFen.Core
             // A worker's error is carried into Error, which forces a reconnect on the next
             // SearchAsync.
             if (worker.IsInErrorState) { Error = true; }
+            worker.SearchHandler.SearchHandlerFinishedNotification -= SearchFinished;
             _searchPool.Remove(worker);
             // Every completed worker drops the client reference, so the next search creates a new
-            // one.
+            // one. The worker's client is disconnected once no pooled worker uses it.
+            if (!_searchPool.Exists(w => w.FssClient == worker.FssClient)) { worker.FssClient.Disconnect(); }
             _fss = null;
         }
 

@@ -11,8 +11,8 @@ namespace SolleFen.Core
     public class IVAConfigBase
     {
         /// <summary>
-        /// This is the config byte limit, 18432 bytes. Reading allows 1024 more bytes of file for
-        /// the text lines and Base64 growth.
+        /// This is the config byte limit, 18432 bytes. Reading allows its Base64 length and 1024
+        /// more bytes of file for the text lines.
         /// </summary>
         protected const int maxConfigLength = 18 * 1024;
         protected string[] _lines;
@@ -56,7 +56,7 @@ namespace SolleFen.Core
             {
                 if (IsValid)
                 {
-                    return Convert.FromBase64String(_lines[3]);
+                    return Convert.FromBase64String(_lines[3] ?? "");
                 }
                 // An invalid preset gives a one-byte array, not null.
                 return new byte[1];
@@ -111,7 +111,7 @@ namespace SolleFen.Core
 
         private bool read()
         {
-            if(File.Exists(Location) && (new FileInfo(Location).Length <= maxConfigLength + 1024))
+            if(File.Exists(Location) && (new FileInfo(Location).Length <= (maxConfigLength + 2) / 3 * 4 + 1024))
             {
                 _lines = File.ReadAllLines(Location);
                 if (_lines.Count() == 4 && _lines[0] == IVAVERSIONCHECKSTRING)
@@ -148,8 +148,9 @@ namespace SolleFen.Core
                         Error = "Can't write IVA Config preset to " + loc;
                         return false;
                     }
-                } catch
+                } catch (Exception e)
                 {
+                    Error = e.Message;
                     return false;
                 }
             }           

@@ -23,9 +23,12 @@ namespace SolleFen.Core
         {
             foreach (var result in resultNotification.results)
             {
-                // Only the last result in a notification is kept. A non-config result clears it to
-                // null.
-                ActualSearchResult = result is ConfigResult ? (result as ConfigResult).searchConfig : null;
+                // Only the last config result in a notification is kept. Other results leave it as
+                // it is.
+                if (result is ConfigResult)
+                {
+                    ActualSearchResult = (result as ConfigResult).searchConfig;
+                }
             }
         }
         /// <summary>

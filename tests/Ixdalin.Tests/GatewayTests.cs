@@ -26,6 +26,7 @@ namespace Ixdalin.Tests
 
         public GatewayFixture()
         {
+            Assert.NotNull(TestData.Folder);
             Console.SetIn(new Feed(_lines));
             LoggedIn = Gateway.Init(TestData.Server, "operator", "secret", Startup);
         }

@@ -138,6 +138,29 @@ namespace Ixdalin.Tests
         }
 
         [Fact]
+        public void AFinishedSearchClosesItsConnection()
+        {
+            // A forensic search server of the test's own that starts the search and then finishes it.
+            var fss = new TcpListener(IPAddress.Loopback, 0);
+            fss.Start();
+            var wrapper = new FSSClientWrapper("localhost:" + ((IPEndPoint)fss.LocalEndpoint).Port, "localhost:" + _standIns.ProxyPort);
+            var handler = new SearchHandlerIVA(CancellationToken.None);
+            Assert.True(Search(wrapper, handler, _standIns.Session));
+            using (var client = fss.AcceptTcpClient())
+            {
+                client.ReceiveTimeout = 10000;
+                var reader = new StreamReader(client.GetStream());
+                var writer = new StreamWriter(client.GetStream()) { NewLine = "\n", AutoFlush = true };
+                Assert.Contains("startIVASearch", reader.ReadLine());
+                writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":{\"transactionID\":7}}");
+                Assert.True(TestData.Eventually(() => handler.transactionID == 7));
+                writer.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"searchFinished\",\"params\":{\"transactionID\":7}}");
+                Assert.Null(reader.ReadLine());
+            }
+            fss.Stop();
+        }
+
+        [Fact]
         public void AClientThatGoesAwayEndsOnlyItsOwnRequest()
         {
             var longRecording = new Item { Name = "Long recording", FQID = new FQID { Kind = Kind.Metadata, ObjectId = Guid.NewGuid() } };

@@ -18,6 +18,7 @@ namespace Ixdalin.Tests
         {
             var folder = Path.Combine(TestData.Folder, "presets" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             var preset = new IVAConfigFile(folder);
+            Assert.Empty(preset.Config);
             preset.Name = "Door";
             preset.Description = "Door line";
             preset.Config = new byte[] { 1, 2, 3 };
@@ -28,6 +29,9 @@ namespace Ixdalin.Tests
             Assert.True(read.IsValid);
             Assert.Equal(("Door", "Door line"), (read.Name, read.Description));
             Assert.Equal(new byte[] { 1, 2, 3 }, read.Config);
+            read.Config = new byte[17 * 1024];
+            Assert.True(read.write());
+            Assert.Equal(17 * 1024, new IVAConfigFile(read.Location).Config.Length);
 
             File.WriteAllLines(preset.Location, new[] { "IVA-FILE-FORMAT_v2", "Door", "Door line", "AQID" });
             Assert.False(new IVAConfigFile(preset.Location).IsValid);
@@ -65,7 +69,7 @@ namespace Ixdalin.Tests
             handler.OnNotification(new SearchResultNotification { results = { new ConfigResult { searchConfig = new byte[] { 1 } }, new ConfigResult { searchConfig = new byte[] { 2 } } } });
             Assert.Equal(new byte[] { 2 }, handler.ActualSearchResult);
             handler.OnNotification(new SearchResultNotification { results = { new ConfigResult { searchConfig = new byte[] { 3 } }, new IVAResult() } });
-            Assert.Null(handler.ActualSearchResult);
+            Assert.Equal(new byte[] { 3 }, handler.ActualSearchResult);
         }
     }
 }
