@@ -64,6 +64,8 @@ namespace VideoOS.Platform.Data
         }
 
         public MetadataPlaybackData GetNext() => _next < _packets.Count ? _packets[_next++] : null;
+
+        public void Close() => _packets = null;
     }
 }
 

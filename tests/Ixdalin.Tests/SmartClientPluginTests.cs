@@ -24,7 +24,7 @@ namespace Ixdalin.Tests
         {
             var camera = TestData.Camera;
             var meta = TestData.FromData(TestData.MetadataId);
-            var saved = new FilterValue_IVA { Status = "Searching", UseSingleConfig = true, SingleConfig = new byte[] { 7, 8 } };
+            var saved = new FilterValue_IVA { Status = "Error: <camera> & more", UseSingleConfig = true, SingleConfig = new byte[] { 7, 8 } };
             var container = Queued(true);
             container.IsActive = true;
             container.IsEnabled = false;
@@ -34,7 +34,7 @@ namespace Ixdalin.Tests
 
             var restored = new FilterValue_IVA();
             Assert.True(restored.Deserialize(saved.Serialize()));
-            Assert.Equal(("Searching", (bool?)true), (restored.Status, restored.UseSingleConfig));
+            Assert.Equal(("Error: <camera> & more", (bool?)true), (restored.Status, restored.UseSingleConfig));
             Assert.Equal(new byte[] { 7, 8 }, restored.SingleConfig);
             var pair = restored.AvailableCameras.Single();
             Assert.Equal((camera.FQID.ObjectId, camera.Name), (pair.Key.FQID.ObjectId, pair.Key.Name));
@@ -119,6 +119,10 @@ namespace Ixdalin.Tests
             Assert.Throws<ArgumentException>(() => new FSA_SearchFilter_IVA().ResetValue(new FilterValue_Rule()));
             Assert.Throws<ArgumentException>(() => new FSA_SearchFilter_Rule().ResetValue(new FilterValue_IVA()));
             Assert.False(((FilterValue_IVA)new FSA_SearchFilter_IVA().CreateValue()).Value);
+            var statusFilter = new FSA_SearchFilter_Status();
+            var status = (FilterValue_Status)statusFilter.CreateValue();
+            statusFilter.ResetValue(status);
+            Assert.Equal("Please use only 1 Filter.", status.Value);
 
             var rules = new FilterValue_Rule();
             rules.AddRuleForFilter("Door line");
@@ -131,7 +135,9 @@ namespace Ixdalin.Tests
             rules.SetRuleScope(true);
             Assert.Empty(scopes);
             Assert.False(rules.SelectionRequested);
+            Assert.True(rules.ExcludeRule);
             rules.SetRuleScope(false);
+            rules.SetRuleScope(true);
             rules.SetRuleScope(true);
             Assert.Equal(new[] { false, true }, scopes);
             Assert.True(rules.ExcludeRule);

@@ -3,6 +3,7 @@ namespace RenviLor.SearchAgent
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using System.Text;
@@ -63,6 +64,57 @@ namespace RenviLor.SearchAgent
             }
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int StructSize;
+            public string FilePath;
+            public IntPtr File;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SIPClientData;
+            public int UIChoice;
+            public int RevocationChecks;
+            public int UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData;
+            public IntPtr URLReference;
+            public int ProvFlags;
+            public int UIContext;
+            public IntPtr SignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature and certificate chain (generic verify
+        /// action, no UI), so a file whose content no longer matches its signature is refused.
+        /// </summary>
+        private static bool HasValidSignature(string path)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = path };
+            IntPtr fileInfoPtr = Marshal.AllocHGlobal(fileInfo.StructSize);
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+                WinTrustData data = new WinTrustData { StructSize = Marshal.SizeOf(typeof(WinTrustData)), UIChoice = 2, UnionChoice = 1, FileInfo = fileInfoPtr };
+                return WinVerifyTrust(new IntPtr(-1), new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfoPtr, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfoPtr);
+            }
+        }
+
         private System.Diagnostics.ProcessStartInfo _vcdssProcessInfo;
 
         private System.Diagnostics.Process _vcdssProcess;
@@ -91,7 +143,7 @@ namespace RenviLor.SearchAgent
         public FSA_SearchDefinition(Client.DorreViaPanelPlugin settingsPanelPlugin, SearchScope searchScope)
             : base(searchScope)
         {
-            FSA_SearchDefinition.InstanceCount = 1;
+            FSA_SearchDefinition.InstanceCount++;
             this.SearchCriteria.Changed += new EventHandler<SearchCriteriaChangedEventArgs>(this.OnSearchCriteriaChanged);
             settingsPanelPlugin.Init();
             this._serverString = settingsPanelPlugin.FSSServerAddress;
@@ -148,7 +200,8 @@ namespace RenviLor.SearchAgent
                 X509Certificate pluginCert = X509Certificate.CreateFromSignedFile(dllCrtPath);
                 X509Certificate vcdssCrt = X509Certificate.CreateFromSignedFile(vcdssCrtPath);
                 X509Certificate fssCrt = X509Certificate.CreateFromSignedFile(fssCrtPath);
-                if (pluginCert.Subject == fssCrt.Subject && pluginCert.Issuer == fssCrt.Issuer && pluginCert.Subject == vcdssCrt.Subject && pluginCert.Issuer == vcdssCrt.Issuer)
+                if (HasValidSignature(dllCrtPath) && HasValidSignature(vcdssCrtPath) && HasValidSignature(fssCrtPath) &&
+                    pluginCert.Subject == fssCrt.Subject && pluginCert.Issuer == fssCrt.Issuer && pluginCert.Subject == vcdssCrt.Subject && pluginCert.Issuer == vcdssCrt.Issuer)
                 {
                     goGO = true;
                 }
@@ -211,6 +264,8 @@ namespace RenviLor.SearchAgent
                     LoginSettings userlogin = this.SearchScope.Items.First().FQID.ServerId.UserContext.LoginSettings.FirstOrDefault();
                     this._fssProcessInfo.Arguments = "-f ";
                     this._fssProcess = System.Diagnostics.Process.Start(this._fssProcessInfo);
+                    this._fssProcess.EnableRaisingEvents = true;
+                    this._fssProcess.Exited += new EventHandler(this.OnProcessExited);
                     this._vcdssProcessInfo.Arguments = "-f ";
                     if (userlogin.NetworkCredential.Password != "")
                     {
@@ -245,10 +300,13 @@ namespace RenviLor.SearchAgent
                     this._vcdssProcessInfo.Arguments += " -x " + this._myCurrentGuid.ToString();
 
                     this._vcdssProcess = System.Diagnostics.Process.Start(this._vcdssProcessInfo);
+                    this._vcdssProcess.EnableRaisingEvents = true;
+                    this._vcdssProcess.Exited += new EventHandler(this.OnProcessExited);
                 }
             }
-            catch 
+            catch (Exception ex)
             {
+                Loging.SendLog(true, "Search backend not started: " + ex.Message, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
                 if (this._vcdssProcess != null)
                 {
                     this._vcdssProcess.Dispose();
@@ -256,6 +314,11 @@ namespace RenviLor.SearchAgent
                 }
                 if (this._fssProcess != null)
                 {
+                    this._fssProcess.Exited -= new EventHandler(this.OnProcessExited);
+                    if (!this._fssProcess.HasExited)
+                    {
+                        this._fssProcess.Kill();
+                    }
                     this._fssProcess.Dispose();
                     this._fssProcess = null;
                 }
@@ -368,7 +431,7 @@ namespace RenviLor.SearchAgent
                 }
 
                 Dictionary<Item, SearchToupleContainer> ivaFilterCameras = ivaFilter.AvailableCameras;
-                List<Item> SelectedItems = this.SearchScope.Items as List<Item>;
+                List<Item> SelectedItems = this.SearchScope.Items.ToList();
 
                 /* Add new cameras to the search */
                 foreach (VideoOS.Platform.Item item in SelectedItems)
@@ -629,9 +692,20 @@ namespace RenviLor.SearchAgent
 
             if (_vcdssProcess.HasExited || _fssProcess.HasExited)
             {
+                // Both are started again, so the one still running is ended first.
+                if (!_vcdssProcess.HasExited)
+                {
+                    _vcdssProcess.Exited -= new EventHandler(this.OnProcessExited);
+                    _vcdssProcess.Kill();
+                }
+                if (!_fssProcess.HasExited)
+                {
+                    _fssProcess.Exited -= new EventHandler(this.OnProcessExited);
+                    _fssProcess.Kill();
+                }
                 this.StartSearchProcesses();
             }
-            if (_vcdssProcess.HasExited || _fssProcess.HasExited)
+            if (_vcdssProcess == null || _fssProcess == null || _vcdssProcess.HasExited || _fssProcess.HasExited)
             {
                 this.FireErrorOccurredEvent(sessionId, new CustomSearchError("Search backend not properly started."));
                 ivaFilter.ServicesRunning = false;
@@ -644,7 +718,10 @@ namespace RenviLor.SearchAgent
             }
             _activeSessionId = sessionId;
 
-            this._selectedCameras.Clear();
+            lock (_selectedCameras)
+            {
+                this._selectedCameras.Clear();
+            }
 
             string noVCDDataAvailable = "";
             foreach (Item item in ivaFilter.AvailableCameras.Keys)
@@ -658,7 +735,10 @@ namespace RenviLor.SearchAgent
 
                     if (startTime != DateTime.MinValue && stopTime != DateTime.MaxValue && startTime < stopTime)
                     {
-                        this._selectedCameras.Add(item, ivaFilter.AvailableCameras[item].IvaSearch);
+                        lock (_selectedCameras)
+                        {
+                            this._selectedCameras.Add(item, ivaFilter.AvailableCameras[item].IvaSearch);
+                        }
                         ivaFilter.AvailableCameras[item].IvaSearch.StartTime = startTime;
                         ivaFilter.AvailableCameras[item].IvaSearch.StopTime = stopTime;
                     }
@@ -842,7 +922,11 @@ namespace RenviLor.SearchAgent
             catch (Exception){}
             if (this._vcdssProcess != null)
             {
-                this._vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":--EXIT--");
+                try
+                {
+                    this._vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":--EXIT--");
+                }
+                catch (System.IO.IOException) { }
                 this._vcdssProcess.Exited -= new EventHandler(this.OnProcessExited);
                 if (!this._vcdssProcess.HasExited)
                 {
@@ -864,6 +948,7 @@ namespace RenviLor.SearchAgent
 
             this._vcdssProcessInfo = null;
             this._fssProcessInfo = null;
+            FSA_SearchDefinition.InstanceCount--;
             base.Close();
         }
     }

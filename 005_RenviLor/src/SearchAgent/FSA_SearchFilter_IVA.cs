@@ -127,109 +127,122 @@ namespace RenviLor.SearchAgent
                         {
                             MetadataPlaybackSource mDbPlaySource = new MetadataPlaybackSource(item);
                             mDbPlaySource.Init();
-                            MetadataPlaybackData data;
+                            try
+                            {
+                                MetadataPlaybackData data;
 
-                            // Check if we have a valid Scope begin
-                            data = mDbPlaySource.GetBegin();
-                            if (data != null)
-                            {
-                                // The recording start is taken as is and only raised to from,
-                                // never lowered.
-                                first = data.DateTime;
-                                Loging.SendLog(useExtendedDecoderLogging, "DB beginning: " + first.ToString(), ref debugLoggingFile, "FSA Scope");
-                                // We don't start before "from" !
-                                if (first < from)
+                                // Check if we have a valid Scope begin
+                                data = mDbPlaySource.GetBegin();
+                                if (data != null)
                                 {
-                                    first = from;
+                                    // The recording start is taken as is and only raised to from,
+                                    // never lowered.
+                                    first = data.DateTime;
+                                    Loging.SendLog(useExtendedDecoderLogging, "DB beginning: " + first.ToString(), ref debugLoggingFile, "FSA Scope");
+                                    // We don't start before "from" !
+                                    if (first < from)
+                                    {
+                                        first = from;
+                                    }
+                                    Loging.SendLog(useExtendedDecoderLogging, "Scope beginning: " + first.ToString(), ref debugLoggingFile, "FSA Scope");
                                 }
-                                Loging.SendLog(useExtendedDecoderLogging, "Scope beginning: " + first.ToString(), ref debugLoggingFile, "FSA Scope");
-                            }
-                            // Check if we have a valid Scope end
-                            data = mDbPlaySource.GetEnd();
-                            if (data != null)
-                            {
-                                last = data.DateTime;
-                                Loging.SendLog(useExtendedDecoderLogging, "DB ending: " + last.ToString(), ref debugLoggingFile, "FSA Scope");
-                                // An end before the clamped start, or before from, collapses the
-                                // span to first. An end after to is pulled 20 seconds before to.
-                                // Example: to = 12:00:00 and DB end 12:05:00 give last = 11:59:40.
-                                if (first > last)
+                                // Check if we have a valid Scope end
+                                data = mDbPlaySource.GetEnd();
+                                if (data != null)
                                 {
-                                    last = first;
-                                }
-                                else
-                                {
-                                    if (last < from)
+                                    last = data.DateTime;
+                                    Loging.SendLog(useExtendedDecoderLogging, "DB ending: " + last.ToString(), ref debugLoggingFile, "FSA Scope");
+                                    // An end before the clamped start, or before from, collapses the
+                                    // span to first. An end after to is pulled 20 seconds before to.
+                                    // Example: to = 12:00:00 and DB end 12:05:00 give last = 11:59:40.
+                                    if (first > last)
                                     {
                                         last = first;
                                     }
                                     else
                                     {
-                                        if (last > to)
+                                        if (last < from)
                                         {
-                                            last = to.AddSeconds(-20);
+                                            last = first;
+                                        }
+                                        else
+                                        {
+                                            if (last > to)
+                                            {
+                                                last = to.AddSeconds(-20);
+                                            }
                                         }
                                     }
+                                    Loging.SendLog(useExtendedDecoderLogging, "Scope ending: " + last.ToString(), ref debugLoggingFile, "FSA Scope");
                                 }
-                                Loging.SendLog(useExtendedDecoderLogging, "Scope ending: " + last.ToString(), ref debugLoggingFile, "FSA Scope");
-                            }
-                            // ----------------------------------------------------------------------
-                            if (!getConfig)
-                            {
-                                // With getConfig false only the span is computed. The loop goes
-                                // on, so when several metadata devices have data, the last one
-                                // decides first and last.
-                                continue;
-                            }
-
-                            // Get Metadata
-                            // ----------------------------------------------------------------------
-                            // Start with first DB packet ...
-                            int counter = 0;
-                            byte[] vcdData = null;
-                            MetadataPlaybackData playbackData = null;
-                            // Both bounds must be found and the span must be non-empty. Otherwise
-                            // this device is skipped for config extraction.
-                            if (first != DateTime.MinValue && last != DateTime.MaxValue && first != last)
-                            {
-                                mDbPlaySource.GoTo(first, "Forward");
-                                playbackData = mDbPlaySource.GetNext();
-                                vcdData = MetadataExtractor.GetVCData(playbackData.Content.GetMetadataString());
-                            }
-                            else { 
-                                continue;
-                            }
-                            // At most 400 packets per device are decoded before the scan moves to
-                            // the next related item.
-                            while (counter < 400)
-                            {
-                                counter++;
-                                bool decodeSuccess = vcdDecoder.decodePacket(vcdData, true);
-                                if (decodeSuccess)
+                                // ----------------------------------------------------------------------
+                                if (!getConfig)
                                 {
-                                    // get first config packet available
-                                    if (vcdDecoder.getCurrentConfig() != null)
-                                    {
-                                        return vcdDecoder.getCurrentConfig();
-                                    }
+                                    // With getConfig false only the span is computed. The loop goes
+                                    // on, so when several metadata devices have data, the last one
+                                    // decides first and last.
+                                    continue;
+                                }
 
-                                    // if no confog packet available > continue with next
+                                // Get Metadata
+                                // ----------------------------------------------------------------------
+                                // Start with first DB packet ...
+                                int counter = 0;
+                                byte[] vcdData = null;
+                                MetadataPlaybackData playbackData = null;
+                                // Both bounds must be found and the span must be non-empty. Otherwise
+                                // this device is skipped for config extraction.
+                                if (first != DateTime.MinValue && last != DateTime.MaxValue && first != last)
+                                {
+                                    mDbPlaySource.GoTo(first, "Forward");
                                     playbackData = mDbPlaySource.GetNext();
-                                    if (playbackData != null)
+                                    if (playbackData == null)
                                     {
-                                        vcdData = MetadataExtractor.GetVCData(playbackData.Content.GetMetadataString());
+                                        // No packet at the span start: this device is skipped.
+                                        continue;
+                                    }
+                                    vcdData = MetadataExtractor.GetVCData(playbackData.Content.GetMetadataString());
+                                }
+                                else { 
+                                    continue;
+                                }
+                                // At most 400 packets per device are decoded before the scan moves to
+                                // the next related item.
+                                while (counter < 400)
+                                {
+                                    counter++;
+                                    bool decodeSuccess = vcdDecoder.decodePacket(vcdData, true);
+                                    if (decodeSuccess)
+                                    {
+                                        // get first config packet available
+                                        if (vcdDecoder.getCurrentConfig() != null)
+                                        {
+                                            return vcdDecoder.getCurrentConfig();
+                                        }
+
+                                        // if no confog packet available > continue with next
+                                        playbackData = mDbPlaySource.GetNext();
+                                        if (playbackData != null)
+                                        {
+                                            vcdData = MetadataExtractor.GetVCData(playbackData.Content.GetMetadataString());
+                                        }
+                                        else
+                                        {
+                                            // return without config packet
+                                            return null; // return without config packet
+                                        }
                                     }
                                     else
                                     {
-                                        // return without config packet
+                                        // Decoder not successfull > decoder state is wrong
                                         return null; // return without config packet
                                     }
                                 }
-                                else
-                                {
-                                    // Decoder not successfull > decoder state is wrong
-                                    return null; // return without config packet
-                                }
+                            }
+                            finally
+                            {
+                                // Each source is closed however the scan of its device ends.
+                                mDbPlaySource.Close();
                             }
                         }
                     }

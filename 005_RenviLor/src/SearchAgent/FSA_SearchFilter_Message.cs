@@ -45,7 +45,7 @@ namespace RenviLor.SearchAgent {
         /// <returns>A new value object</returns>
         public override FilterValueBase CreateValue()
         {
-            return new StringFilterValue();
+            return new FilterValue_Status();
         }
 
         /// <summary>

@@ -122,8 +122,11 @@ namespace RenviLor.SearchAgent
         public void FireStopRequest()
         {
             // Needs a running WPF Application. StopEvent is queued to its UI thread and this
-            // returns at once.
-            Application.Current.Dispatcher.BeginInvoke(StopEvent, null);
+            // returns at once; without a subscriber nothing is queued.
+            if (StopEvent != null)
+            {
+                Application.Current.Dispatcher.BeginInvoke(StopEvent, null);
+            }
         }
 
         public override string FallbackDisplayValue()
@@ -134,8 +137,8 @@ namespace RenviLor.SearchAgent
 		/// <summary>
 		/// Writes a rootless fragment of sibling elements, which Deserialize reads with
 		/// ConformanceLevel.Fragment. Item and MetaItem text is UTF-16 encoded then Base64, so it
-		/// cannot break the markup. Status is written as is. Each camera's SearchConfig must be
-		/// non-null for Convert.ToBase64String.
+		/// cannot break the markup. Status is written with its markup characters escaped. Each
+		/// camera's SearchConfig must be non-null for Convert.ToBase64String.
 		/// </summary>
 		public override string Serialize()
 		{
@@ -143,7 +146,7 @@ namespace RenviLor.SearchAgent
 
 			// Deserialize rejects data without this exact marker, so change both together.
 			s = "<Name>IXDALIN-IVA-FILTER1</Name>";
-			s = s + "<Status>" + Status + "</Status>";
+			s = s + "<Status>" + System.Security.SecurityElement.Escape(Status) + "</Status>";
             s = s + "<UseSingleConfig>" + UseSingleConfig + "</UseSingleConfig>";
             if(SingleConfig != null) {
                 s = s + "<SingleConfig>" + Convert.ToBase64String(SingleConfig) + "</SingleConfig>";

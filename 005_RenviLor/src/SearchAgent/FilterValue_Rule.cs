@@ -76,9 +76,9 @@ namespace RenviLor.SearchAgent
 
         internal void SetRuleScope(bool? isExclusive)
         {
-            // ExcludeRule is reset on every call, even when the scope is unchanged or null, and
-            // that reset alone raises no event.
-            ExcludeRule = false;
+            // ExcludeRule follows the given scope on every call, even when the scope is unchanged,
+            // and that alone raises no event.
+            ExcludeRule = isExclusive == true;
             if (_isExclusive != isExclusive)
             {
                 _isExclusive = isExclusive;

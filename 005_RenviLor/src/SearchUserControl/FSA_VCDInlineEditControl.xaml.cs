@@ -105,7 +105,7 @@ namespace RenviLor.SearchUserControl
 
                 // Places the window just under the Info button, using the same device-to-WPF
                 // conversion as the config window.
-                _wpfProgressgWindow.Top = Math.Max((p.Y + _bStatusInfo.Height) / scale, 0);
+                _wpfProgressgWindow.Top = Math.Max((p.Y + _bStatusInfo.ActualHeight * scale) / scale, 0);
 
                 _wpfProgressgWindow.Left = p.X / scale;
                 _wpfProgressgWindow.Topmost = true;
@@ -145,7 +145,8 @@ namespace RenviLor.SearchUserControl
 
         private void OnProgressWindowClosed(object sender, EventArgs e)
         {
-            _wpfProgressgWindow.Closed -= OnSearchConfigWindowClosed;
+            _statusPopup.CancelRequest -= OnCancelRequest;
+            _wpfProgressgWindow.Closed -= OnProgressWindowClosed;
             _wpfProgressgWindow = null;
         }
 

@@ -546,63 +546,74 @@ namespace RenviLor.SearchUserControl
                 string errRead = "";
                 foreach (CheckedCollectionItem item in this._lbCamera.Items)
                 {
-                    if (this.ExternalFilterValue.AvailableCameras.ContainsKey(item.CamItem))
+                    try
                     {
-                        // Cancellation is checked once per camera, so a camera that is already
-                        // being read finishes first.
-                        if (bw.CancellationPending)
+                        if (this.ExternalFilterValue.AvailableCameras.ContainsKey(item.CamItem))
                         {
-                            e.Cancel = true;
-                            break;
-                        }
-                        if (item.IsEnabled)
-                        {
-                            // Close clears the list while the worker may still be running; this
-                            // stops the loop instead of reading on.
-                            if (this._lbCamera.Items.Count == 0)
-                                break;
-                            if (((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail == null)
+                            // Cancellation is checked once per camera, so a camera that is already
+                            // being read finishes first.
+                            if (bw.CancellationPending)
                             {
-                                this.OpenPlaybackSession((item as CheckedCollectionItem).CamItem);
-                                if (this._lbCamera.Items.Count > 0)
-                                    bw.ReportProgress(100 * currentCam++ / this._lbCamera.Items.Count);
+                                e.Cancel = true;
+                                break;
+                            }
+                            if (item.IsEnabled)
+                            {
+                                // Close clears the list while the worker may still be running; this
+                                // stops the loop instead of reading on.
+                                if (this._lbCamera.Items.Count == 0)
+                                    break;
+                                if (((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail == null)
+                                {
+                                    this.OpenPlaybackSession((item as CheckedCollectionItem).CamItem);
+                                    if (this._lbCamera.Items.Count > 0)
+                                        bw.ReportProgress(100 * currentCam++ / this._lbCamera.Items.Count);
 
 
-                                if (_bitmapData != null)
-                                {
-                                    ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(_bitmapData.GetBitmap());
-                                }
-                                else
-                                {
-                                    if (ClientControl.Instance.Theme.ThemeType == ThemeType.Dark)
+                                    if (_bitmapData != null)
                                     {
-                                        ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(Properties.Resources.screenDark_noRec);
+                                        using (System.Drawing.Bitmap frame = _bitmapData.GetBitmap())
+                                        {
+                                            ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(frame);
+                                        }
                                     }
                                     else
                                     {
-                                        ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(Properties.Resources.screenLight_roRec);
+                                        if (ClientControl.Instance.Theme.ThemeType == ThemeType.Dark)
+                                        {
+                                            ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(Properties.Resources.screenDark_noRec);
+                                        }
+                                        else
+                                        {
+                                            ((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail = new System.Drawing.Bitmap(Properties.Resources.screenLight_roRec);
+                                        }
+                                    }
+                                }
+                                DateTime startFound, stopFound;
+                                this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.InitializeResult(FSA_SearchFilter_IVA.GetMetadataConfig((item as CheckedCollectionItem).CamItem, this.SearchScopeExternal.From,
+                                    this.SearchScopeExternal.To, out startFound, out stopFound, true));
+                                this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].IvaSearch.StartTime = startFound;
+                                this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].IvaSearch.StopTime = stopFound;
+                                (item as CheckedCollectionItem).NoMetadata = "";
+                                if (this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.ActualSearchResult == null ||
+                                    this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.ActualSearchResult.Length < 4)
+                                {
+                                    // A camera is flagged as lacking metadata when no usable result
+                                    // came back and the found time range is missing or empty, for
+                                    // example when start equals stop.
+                                    if (startFound == DateTime.MinValue || stopFound == DateTime.MaxValue || startFound >= stopFound ||
+                                        this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch == null)
+                                    {
+                                        (item as CheckedCollectionItem).NoMetadata = "No metadata available in the given search scope.";
                                     }
                                 }
                             }
-                            DateTime startFound, stopFound;
-                            this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.InitializeResult(FSA_SearchFilter_IVA.GetMetadataConfig((item as CheckedCollectionItem).CamItem, this.SearchScopeExternal.From,
-                                this.SearchScopeExternal.To, out startFound, out stopFound, true));
-                            this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].IvaSearch.StartTime = startFound;
-                            this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].IvaSearch.StopTime = stopFound;
-                            (item as CheckedCollectionItem).NoMetadata = "";
-                            if (this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.ActualSearchResult == null ||
-                                this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch.ActualSearchResult.Length < 4)
-                            {
-                                // A camera is flagged as lacking metadata when no usable result
-                                // came back and the found time range is missing or empty, for
-                                // example when start equals stop.
-                                if (startFound == DateTime.MinValue || stopFound == DateTime.MaxValue || startFound >= stopFound ||
-                                    this.ExternalFilterValue.AvailableCameras[(item as CheckedCollectionItem).CamItem].ConfigSearch == null)
-                                {
-                                    (item as CheckedCollectionItem).NoMetadata = "No metadata available in the given search scope.";
-                                }
-                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A camera that fails is noted and the others are still read.
+                        errRead += item.Name + ": " + ex.Message + "\n";
                     }
 
                 }
@@ -635,7 +646,7 @@ namespace RenviLor.SearchUserControl
                     if (this.ExternalFilterValue.AvailableCameras.ContainsKey((this._lbCamera.SelectedItem as CheckedCollectionItem).CamItem))
                     {
                         if (((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(this._lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail != null)
-                            this._searchConfigControl.AddImageToVCA(((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(this._lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail);
+                            this._searchConfigControl?.AddImageToVCA(((ASearchHandler)this.ExternalFilterValue.AvailableCameras[(this._lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch).Thumbnail);
                     }
                 }
             }
