@@ -33,7 +33,18 @@ namespace Ixdalin.Tests
 
         public void Write(string line) => _lines.Add(line);
 
-        public void Dispose() => _lines.CompleteAdding();
+        /// <summary>Stops the reader as its host would, with no further line on the input, then ends the input.</summary>
+        public void Dispose()
+        {
+            try
+            {
+                Assert.True(System.Threading.Tasks.Task.Run(() => msgw.MsDBWrapper.reader.Stop()).Wait(5000));
+            }
+            finally
+            {
+                _lines.CompleteAdding();
+            }
+        }
     }
 
     static unsafe class Gateway

@@ -77,18 +77,17 @@ public class StdinReader
 
 	public void Stop()
 	{
-		// Join blocks until the reader returns, which needs one more line or end of input because
-		// ReadLine is blocking.
+		// ReadLine is blocking, so a reader waiting for input returns only at the next line or the
+		// end of input; Join waits for that at most a second and Stop returns either way.
 		run = false;
-		_readerThread.Join();
+		_readerThread.Join(1000);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsRunning()
 	{
-		// A thread blocked in ReadLine usually reports WaitSleepJoin rather than Running, so this
-		// can read false while the reader is still alive.
-		return _readerThread.ThreadState == System.Threading.ThreadState.Running;
+		// A thread blocked in ReadLine is alive but usually reports WaitSleepJoin, not Running.
+		return _readerThread.IsAlive;
 	}
 
 }
