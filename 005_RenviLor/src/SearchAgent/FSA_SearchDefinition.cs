@@ -230,6 +230,18 @@ namespace RenviLor.SearchAgent
             Loging.SendLog(true, "Process " + objName + " quit unexpectedly.", ref FSA_PluginDefinition.LogFile, "SearchDefinition");
         }
 
+        /// <summary>
+        /// Ends a backend process on purpose: its exit is not logged as unexpected.
+        /// </summary>
+        private void EndProcess(System.Diagnostics.Process proc)
+        {
+            proc.Exited -= new EventHandler(this.OnProcessExited);
+            if (!proc.HasExited)
+            {
+                proc.Kill();
+            }
+        }
+
         public override void Init()
         {
             if (FSA_SearchDefinition.InstanceCount == 1)
@@ -314,11 +326,7 @@ namespace RenviLor.SearchAgent
                 }
                 if (this._fssProcess != null)
                 {
-                    this._fssProcess.Exited -= new EventHandler(this.OnProcessExited);
-                    if (!this._fssProcess.HasExited)
-                    {
-                        this._fssProcess.Kill();
-                    }
+                    this.EndProcess(this._fssProcess);
                     this._fssProcess.Dispose();
                     this._fssProcess = null;
                 }
@@ -693,16 +701,8 @@ namespace RenviLor.SearchAgent
             if (_vcdssProcess.HasExited || _fssProcess.HasExited)
             {
                 // Both are started again, so the one still running is ended first.
-                if (!_vcdssProcess.HasExited)
-                {
-                    _vcdssProcess.Exited -= new EventHandler(this.OnProcessExited);
-                    _vcdssProcess.Kill();
-                }
-                if (!_fssProcess.HasExited)
-                {
-                    _fssProcess.Exited -= new EventHandler(this.OnProcessExited);
-                    _fssProcess.Kill();
-                }
+                this.EndProcess(_vcdssProcess);
+                this.EndProcess(_fssProcess);
                 this.StartSearchProcesses();
             }
             if (_vcdssProcess == null || _fssProcess == null || _vcdssProcess.HasExited || _fssProcess.HasExited)
@@ -927,21 +927,13 @@ namespace RenviLor.SearchAgent
                     this._vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":--EXIT--");
                 }
                 catch (System.IO.IOException) { }
-                this._vcdssProcess.Exited -= new EventHandler(this.OnProcessExited);
-                if (!this._vcdssProcess.HasExited)
-                {
-                    this._vcdssProcess.Kill();
-                }
+                this.EndProcess(this._vcdssProcess);
                 this._vcdssProcess.Dispose();
                 this._vcdssProcess = null;
             }
             if (this._fssProcess != null)
             {
-                this._fssProcess.Exited -= new EventHandler(this.OnProcessExited);
-                if (!this._fssProcess.HasExited)
-                {
-                    this._fssProcess.Kill();
-                }
+                this.EndProcess(this._fssProcess);
                 this._fssProcess.Dispose();
                 this._fssProcess = null;
             }
