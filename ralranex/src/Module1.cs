@@ -3,7 +3,7 @@
 /// </summary>
 internal class Module1
 {
-    internal static bool ahu(uint _Left, uint _Right) => _Left < _Right;
+    internal static bool UIntLess(uint _Left, uint _Right) => _Left < _Right;
 
-    internal static bool ahv(byte _Left, byte _Right) => _Left < _Right;
+    internal static bool ByteLess(byte _Left, byte _Right) => _Left < _Right;
 }

@@ -18,9 +18,9 @@ namespace cliext.impl
 
 		public MapComparer()
 		{	// construct with default ordering
-			// The default ordering comes from Module1.ahu, so callers without a predicate all
+			// The default ordering comes from Module1.UIntLess, so callers without a predicate all
 			// share that one comparison.
-			comp = new BinaryDelegate<uint, uint, bool>(Module1.ahu);
+			comp = new BinaryDelegate<uint, uint, bool>(Module1.UIntLess);
 			_Multi = false;
 		}
 

@@ -26,7 +26,7 @@ namespace cliext.impl
 		public MapComparerTraits()
 		{	// construct with default binary predicate
 			comp = new BinaryDelegate<uint, uint, bool>(
-				Module1.ahu);
+				Module1.UIntLess);
 			_Multi = false;
 		}
 

@@ -22,8 +22,8 @@ namespace cliext.impl
 
         public MapTraits()
         {
-            // Without a predicate, Module1.ahv is used as the key ordering.
-            this.comp = new BinaryDelegate<byte, byte, bool>(Module1.ahv);
+            // Without a predicate, Module1.ByteLess is used as the key ordering.
+            this.comp = new BinaryDelegate<byte, byte, bool>(Module1.ByteLess);
             this._Multi = false;
         }
 

@@ -43,7 +43,7 @@ namespace ralranex
     /// <summary>Rules by rule number.</summary>
     internal class RuleMap : SortedDictionary<byte, VCDRuleSetup>
     {
-        public RuleMap() : base(new TraitsComparer<byte>(Module1.ahv))
+        public RuleMap() : base(new TraitsComparer<byte>(Module1.ByteLess))
         {
         }
     }
@@ -51,7 +51,7 @@ namespace ralranex
     /// <summary>Rule primitives by primitive id.</summary>
     internal class PrimitiveMap : SortedDictionary<byte, VCDPrimitives>
     {
-        public PrimitiveMap() : base(new TraitsComparer<byte>(Module1.ahv))
+        public PrimitiveMap() : base(new TraitsComparer<byte>(Module1.ByteLess))
         {
         }
     }
