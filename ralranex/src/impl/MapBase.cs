@@ -46,7 +46,7 @@ namespace cliext.impl
             _Node = node;
         }
 
-        public bool op_Equality(ref TreeIterator right) => (object)_Node == (object)right._Node;
+        public bool op_Equality(ref TreeIterator right) => _Node == right._Node;
 
         public bool op_Inequality(ref TreeIterator right) => !op_Equality(ref right);
 

@@ -28,25 +28,19 @@ namespace cliext.impl
         {
             get 
             {
-                TreeNode node;
                 GenericPair<TreeNode, bool> result = null;
-                GenericPair<uint, ralranex.VCDObject> entry = new GenericPair<uint, ralranex.VCDObject>(_Key);
                 // insert_node leaves an existing key's node in place, so result.first is always
                 // the node holding _Key, whether new or old.
-                this.insert_node(ref result, entry);
-                node = result.first;
-                return node._Value.second;
+                this.insert_node(ref result, new GenericPair<uint, ralranex.VCDObject>(_Key));
+                return result.first._Value.second;
             }
             set
             {
-                TreeNode node;
                 GenericPair<TreeNode, bool> result = null;
-                GenericPair<uint, ralranex.VCDObject> entry = new GenericPair<uint, ralranex.VCDObject>(_Key);
-                this.insert_node(ref result, entry);
-                node = result.first;
+                this.insert_node(ref result, new GenericPair<uint, ralranex.VCDObject>(_Key));
                 // Writes into the found node, which replaces the value of an existing key rather
                 // than adding a duplicate.
-                node._Value.second = value;
+                result.first._Value.second = value;
             }
         }
 
@@ -82,10 +76,8 @@ namespace cliext.impl
                 {
                     // prev_node of the head sentinel is the last, largest-key node.
                     node = node.prev_node();
-                    ralranex.VCDObject second = node._Value.second;
-                    KeyValuePair<uint, ralranex.VCDObject> entry = new KeyValuePair<uint, ralranex.VCDObject>(node._Value.first, second);
-                    _Dest[num + _First] = entry;
-                    num += -1;
+                    _Dest[num + _First] = new KeyValuePair<uint, ralranex.VCDObject>(node._Value.first, node._Value.second);
+                    num--;
                 }
                 while (num >= 0);
             }
@@ -102,15 +94,13 @@ namespace cliext.impl
         void IDictionary<uint, ralranex.VCDObject>.Add(uint _Keyval, ralranex.VCDObject _Mappedval)
         {
             GenericPair<TreeNode, bool> result = null;
-            GenericPair<uint, ralranex.VCDObject> entry = new GenericPair<uint, ralranex.VCDObject>(_Keyval, _Mappedval);
-            this.insert_node(ref result, entry);
+            this.insert_node(ref result, new GenericPair<uint, ralranex.VCDObject>(_Keyval, _Mappedval));
         }
 
         void ICollection<KeyValuePair<uint, ralranex.VCDObject>>.Add(KeyValuePair<uint, ralranex.VCDObject> _Kvpair)
         {
             GenericPair<TreeNode, bool> result = null;
-            GenericPair<uint, ralranex.VCDObject> entry = new GenericPair<uint, ralranex.VCDObject>(_Kvpair.Key, _Kvpair.Value);
-            this.insert_node(ref result, entry);
+            this.insert_node(ref result, new GenericPair<uint, ralranex.VCDObject>(_Kvpair.Key, _Kvpair.Value));
         }
 
         void ICollection<KeyValuePair<uint, ralranex.VCDObject>>.Clear()
@@ -126,10 +116,9 @@ namespace cliext.impl
         {
             TreeNode node;
             GenericPair<uint, ralranex.VCDObject> other = new GenericPair<uint, ralranex.VCDObject>(_Kvpair.Key, _Kvpair.Value);
-            for (node = this.front_node(); (object)node != (object)this.head_node(); node = node.next_node())
+            for (node = this.front_node(); node != this.head_node(); node = node.next_node())
             {
-                GenericPair<uint, ralranex.VCDObject> pair = node._Value;
-                if (other.Equals(pair))
+                if (other.Equals(node._Value))
                 {
                     return true;
                 }
@@ -149,13 +138,11 @@ namespace cliext.impl
         bool ICollection<KeyValuePair<uint, ralranex.VCDObject>>.Remove(KeyValuePair<uint, ralranex.VCDObject> _Kvpair)
         {
             TreeNode node;
-            for (node = this.front_node(); (object)node != (object)this.head_node(); node = node.next_node())
+            for (node = this.front_node(); node != this.head_node(); node = node.next_node())
             {
-                GenericPair<uint, ralranex.VCDObject> pair = node._Value;
-                if (_Kvpair.Key.Equals(pair.first))
+                if (_Kvpair.Key.Equals(node._Value.first))
                 {
-                    GenericPair<uint, ralranex.VCDObject> pair2 = node._Value;
-                    if (_Kvpair.Value.Equals(pair2.second))
+                    if (_Kvpair.Value.Equals(node._Value.second))
                     {
                         break;
                     }
@@ -163,7 +150,7 @@ namespace cliext.impl
             }
             // If the loop ran to the end without a match, node is the head sentinel, so nothing is
             // erased.
-            if ((object)node != (object)this.head_node())
+            if (node != this.head_node())
             {
                 this.erase_node(node);
                 return true;
@@ -228,8 +215,7 @@ namespace cliext.impl
                 _Mappedval = null;
                 return false;
             }
-            GenericPair<uint, ralranex.VCDObject> pair = TreeIterator.op_MemberSelection(ref it);
-            _Mappedval = pair.second;
+            _Mappedval = TreeIterator.op_MemberSelection(ref it).second;
             return true;
         }
     }

@@ -53,7 +53,7 @@ namespace cliext.impl
                 {
                     node = node.prev_node();
                     _Dest[num + _First] = node._Value;
-                    num += -1;
+                    num--;
                 }
                 while (num >= 0);
             }
@@ -61,8 +61,7 @@ namespace cliext.impl
 
         IEnumerator<GenericPair<uint, ralranex.VCDObject>> IEnumerable<GenericPair<uint, ralranex.VCDObject>>.GetEnumerator()
         {
-            TreeEnumerator<uint, GenericPair<uint, ralranex.VCDObject>> enumerator = new TreeEnumerator<uint, GenericPair<uint, ralranex.VCDObject>>((INode<GenericPair<uint, ralranex.VCDObject>>)this.front_node());
-            return enumerator;
+            return new TreeEnumerator<uint, GenericPair<uint, ralranex.VCDObject>>(this.front_node());
         }
 
         /// <summary>
@@ -83,10 +82,9 @@ namespace cliext.impl
         bool ICollection<GenericPair<uint, ralranex.VCDObject>>.Contains(GenericPair<uint, ralranex.VCDObject> _Val)
         {
             TreeNode node;
-            for (node = this.front_node(); (object)node != (object)this.head_node(); node = node.next_node())
+            for (node = this.front_node(); node != this.head_node(); node = node.next_node())
             {
-                GenericPair<uint, ralranex.VCDObject> pair = node._Value;
-                if (_Val.Equals(pair))
+                if (_Val.Equals(node._Value))
                 {
                     return true;
                 }
@@ -102,19 +100,17 @@ namespace cliext.impl
         bool ICollection<GenericPair<uint, ralranex.VCDObject>>.Remove(GenericPair<uint, ralranex.VCDObject> _Val)
         {
             TreeNode node;
-            for (node = this.front_node(); (object)node != (object)this.head_node(); node = node.next_node())
+            for (node = this.front_node(); node != this.head_node(); node = node.next_node())
             {
-                GenericPair<uint, ralranex.VCDObject> pair = node._Value;
-                if (_Val.first.Equals(pair.first))
+                if (_Val.first.Equals(node._Value.first))
                 {
-                    GenericPair<uint, ralranex.VCDObject> pair2 = node._Value;
-                    if (_Val.second.Equals(pair2.second))
+                    if (_Val.second.Equals(node._Value.second))
                     {
                         break;
                     }
                 }
             }
-            if ((object)node != (object)this.head_node())
+            if (node != this.head_node())
             {
                 this.erase_node(node);
                 return true;
