@@ -39,17 +39,14 @@ internal class Module1
 		/// </summary>
 		internal static unsafe void MetadataPlaybackSourceGetNext(void* mdps, _SYSTEMTIME* syst, std.basic_string* outvcdData, bool* lastPacket, std.basic_string* itemName)
 		{
-			VideoOS.Platform.Data.MetadataPlaybackSource source;
-			msgw.MsDBWrapper wrapper = new msgw.MsDBWrapper();
-			IntPtr ptr = new IntPtr(mdps);
-			GCHandle handle = GCHandle.FromIntPtr(ptr);
+			GCHandle handle = GCHandle.FromIntPtr(new IntPtr(mdps));
 			// Target is null once the handle has been freed or never held an object.
-			source = (VideoOS.Platform.Data.MetadataPlaybackSource)handle.Target;
+			VideoOS.Platform.Data.MetadataPlaybackSource source = (VideoOS.Platform.Data.MetadataPlaybackSource)handle.Target;
 			// The handle is freed only when there is no source or no initialized session, so after
 			// that call the same pointer must not be passed again.
 			if (source != null && msgw.MsDBWrapper._isInit)
 			{
-				wrapper.MetadataPlaybackSourceGetNext(source, syst, outvcdData, lastPacket, itemName);
+				new msgw.MsDBWrapper().MetadataPlaybackSourceGetNext(source, syst, outvcdData, lastPacket, itemName);
 			}
 			else
 			{
