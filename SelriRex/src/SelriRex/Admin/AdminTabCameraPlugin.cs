@@ -43,8 +43,7 @@ namespace SelriRex.Admin
         public override TabUserControl GenerateUserControl(Item item)
         {
             _associatedItem = item;
-            TabUserControl tuc = new AdminTabCameraUserControl(item);
-            return tuc;
+            return new AdminTabCameraUserControl(item);
         }
 
         public override void Init()
@@ -108,17 +107,17 @@ namespace SelriRex.Admin
             Loging.SendLog(false, "Init AdminTab Plugin with associatedProp: " + SolreNia.IxdalinCommons.AdminTabPluginTabPlugin.ToString() 
                 + " on: " + _associatedItem.Name, ref AdminTabPluginDefinition.LogFile, "AdminTab");
 
-            // A value that fails to parse leaves myBool false, because TryParse always assigns its
+            // A value that fails to parse leaves enableFS false, because TryParse always assigns its
             // output.
-            bool myBool = true;
+            bool enableFS = true;
             // With no stored key the box stays unchecked and nothing is written until the user
             // toggles it.
             if (_associatedProperties.Properties.ContainsKey("EnableFS"))
             {
-                bool.TryParse(_associatedProperties.Properties["EnableFS"], out myBool);
-                this._cbEnableFS.Checked = myBool;
+                bool.TryParse(_associatedProperties.Properties["EnableFS"], out enableFS);
+                this._cbEnableFS.Checked = enableFS;
 
-                Loging.SendLog(false, "  - has EnableFS Key: " + myBool +
+                Loging.SendLog(false, "  - has EnableFS Key: " + enableFS +
                     " on: " + _associatedItem.Name, ref AdminTabPluginDefinition.LogFile, "AdminTab");
             }
             else
