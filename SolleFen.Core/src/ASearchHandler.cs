@@ -81,7 +81,7 @@ namespace SolleFen.Core
                 return;
             }
             // Unknown notification types throw on the caller's notification thread.
-            throw new Exception(@String.Format("Cannot cast {0} notification ", n));
+            throw new Exception(String.Format("Cannot cast {0} notification ", n));
         }
 
         public event Action<SearchStatusNotification> SearchHandlerStatusNotification;

@@ -206,7 +206,6 @@ namespace SolleFen.Core
         private void WorkDone(object sender, RunWorkerCompletedEventArgs e)
         {
             var worker = sender as AsyncSearchWorker;
-            if (e.Cancelled) { sender = null; }
             // A worker's error is carried into Error, which forces a reconnect on the next
             // SearchAsync.
             if (worker.IsInErrorState) { Error = true; }
