@@ -33,7 +33,7 @@ namespace RenviLor
         internal static string LogFile = "DebugLog";
 
         private Collection<SettingsPanelPlugin> _settingsPanelPlugins = new Collection<SettingsPanelPlugin>();
-        private Collection<SearchAgentPlugin> _searchAgendPlugins = new Collection<SearchAgentPlugin>();
+        private Collection<SearchAgentPlugin> _searchAgentPlugins = new Collection<SearchAgentPlugin>();
 
         public override Guid Id { get { return new Guid("8c15d729-6a2a-484d-82ac-b9cf80d5c99c"); } }
         public override string Name { get { return "RenviLor"; } }
@@ -41,7 +41,7 @@ namespace RenviLor
         public override string VersionString { get { return VersionInfo.VersionInfoString; } }
         public override Image Icon { get { return TorviRix.Properties.Resources.Ixdalin_TopNode_Single; } }
 
-        public override IEnumerable<SearchAgentPlugin> SearchAgentPlugins { get { return _searchAgendPlugins; } }
+        public override IEnumerable<SearchAgentPlugin> SearchAgentPlugins { get { return _searchAgentPlugins; } }
 
         public override IEnumerable<SearchUserControlsPlugin> SearchUserControlsPlugins { get; } = new[]
         {
@@ -61,7 +61,7 @@ namespace RenviLor
                 _settingsPanelPlugins.Add(new DorreViaPanelPlugin());
                 // The search agent gets the settings panel added just above, so this must follow
                 // the Add; index 0 is only valid after it.
-                _searchAgendPlugins.Add(new FSA_SearchAgentPlugin(_settingsPanelPlugins[0]));
+                _searchAgentPlugins.Add(new FSA_SearchAgentPlugin(_settingsPanelPlugins[0]));
             }
         }
 
@@ -74,7 +74,7 @@ namespace RenviLor
             Loging.SendLog(false, "UnInitializing Plugins", ref LogFile, "Main");
 
             _settingsPanelPlugins.Clear();
-            _searchAgendPlugins.Clear();
+            _searchAgentPlugins.Clear();
             base.Close();
         }
 

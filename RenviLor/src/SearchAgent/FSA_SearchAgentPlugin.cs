@@ -77,8 +77,7 @@ namespace RenviLor.SearchAgent
         public override SearchDefinition CreateSearchDefinition(SearchScope searchScope)
         {
             // Pass and activate selected filters
-            FSA_SearchDefinition newDefinition = new FSA_SearchDefinition(settingsPanelPlugin as DorreViaPanelPlugin, searchScope);
-            return newDefinition;
+            return new FSA_SearchDefinition(settingsPanelPlugin as DorreViaPanelPlugin, searchScope);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace RenviLor.SearchAgent
 
         private Guid _myCurrentGuid;
 
-        private const string _athenticationTockenMessageId = "Ixdalin.FSA.AuthenticationToken";
+        private const string _authenticationTokenMessageId = "Ixdalin.FSA.AuthenticationToken";
 
         private bool _searchIsOngoing;
 
@@ -157,14 +157,12 @@ namespace RenviLor.SearchAgent
             
             foreach (System.Diagnostics.Process proc in runningProcesses)
             {
-                int pid = proc.Id;
-                this.KillProcessAndChildren(pid);
+                this.KillProcessAndChildren(proc.Id);
             }
             System.Diagnostics.Process[] Processes = System.Diagnostics.Process.GetProcessesByName("vcdssms");
             foreach (System.Diagnostics.Process proc in Processes)
             {
-                int pid = proc.Id;
-                this.KillProcessAndChildren(pid);
+                this.KillProcessAndChildren(proc.Id);
             }
             
             
@@ -348,7 +346,7 @@ namespace RenviLor.SearchAgent
                         this.ClearFilter();
                     else
                     {
-                        this.UpdateListOfActivateCameras(true);
+                        this.UpdateListOfActiveCameras(true);
                         this.UpdateInlineFilter();
                     }
                     break;
@@ -356,26 +354,26 @@ namespace RenviLor.SearchAgent
                     if (e.SearchFilter.GetType() == typeof(FSA_SearchFilter_Rule) || e.SearchFilter.GetType() == typeof(FSA_SearchFilter_IVA))
                     {
                         this.CancelCurrentSearch();
-                        this.UpdateListOfActivateCameras();
+                        this.UpdateListOfActiveCameras();
                     }
                     break;
                 case SearchCriteriaChangeType.Set:
                     this.CancelCurrentSearch();
-                    this.UpdateListOfActivateCameras();
+                    this.UpdateListOfActiveCameras();
                     this.UpdateInlineFilter();
                     break;
                 case SearchCriteriaChangeType.Initial:
                     if (e.SearchFilter.GetType() == typeof(FSA_SearchFilter_IVA))
                     {
-                        FilterValue_IVA sbff = (FilterValue_IVA)this.SearchCriteria.GetFilterValues(FSA_SearchDefinition.IVASearchFilter).FirstOrDefault();
-                        if (sbff != null)
+                        FilterValue_IVA ivaFilter = (FilterValue_IVA)this.SearchCriteria.GetFilterValues(FSA_SearchDefinition.IVASearchFilter).FirstOrDefault();
+                        if (ivaFilter != null)
                         {
                             if (FSA_SearchDefinition.InstanceCount > 1)
                             {
-                                sbff.IsDisabled = true;
+                                ivaFilter.IsDisabled = true;
                             }
                         }
-                        this.UpdateListOfActivateCameras(true);
+                        this.UpdateListOfActiveCameras(true);
                     }
                     else
                         this.UpdateInlineFilter();
@@ -427,14 +425,14 @@ namespace RenviLor.SearchAgent
             catch (Exception){}
         }
 
-        private void UpdateListOfActivateCameras(bool forceKeepCameras = false)
+        private void UpdateListOfActiveCameras(bool forceKeepCameras = false)
         {
             try
             {
                 FilterValue_IVA ivaFilter = (FilterValue_IVA)this.SearchCriteria.GetFilterValues(FSA_SearchDefinition.IVASearchFilter).FirstOrDefault();
                 if (ivaFilter == null)
                 {
-                    // if UpdateListOfActivateCameras is called before this.SearchCriteria.Changed has fired
+                    // if UpdateListOfActiveCameras is called before this.SearchCriteria.Changed has fired
                     return;
                 }
 
@@ -456,7 +454,7 @@ namespace RenviLor.SearchAgent
                     if (isNewItem)
                     {
                         TorviRix.Loging.SendLog(false, "Checking Associated Prop for GUID  A831B969-6940-4488-B10C-D12026B44CF8 on " + item, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
-                        AssociatedProperties ap = VideoOS.Platform.Configuration.Instance.GetAssociatedProperties(item, new Guid("A831B969-6940-4488-B10C-D12026B44CF8"));
+                        AssociatedProperties ap = VideoOS.Platform.Configuration.Instance.GetAssociatedProperties(item, SolreNia.IxdalinCommons.AdminTabPluginTabPlugin);
                         bool fsEnabled = false;
                         bool IVAEnabled = false;
                         string IVAMetaItem = "";
@@ -506,9 +504,9 @@ namespace RenviLor.SearchAgent
                 foreach (VideoOS.Platform.Item itemInIvaList in ivaFilterCameras.Keys)
                 {
                     bool removeCamera = true;
-                    foreach (VideoOS.Platform.Item filter_values_cameras in SelectedItems)
+                    foreach (VideoOS.Platform.Item selectedItem in SelectedItems)
                     {
-                        if (filter_values_cameras.FQID.ToString() ==  itemInIvaList.FQID.ToString()) 
+                        if (selectedItem.FQID.ToString() ==  itemInIvaList.FQID.ToString()) 
                         {
                             removeCamera = false;
                             break;
@@ -600,18 +598,17 @@ namespace RenviLor.SearchAgent
             }
             foreach (IVAResult ivaResult in obj.results)
             {
-                IVAResult realResult = (IVAResult)ivaResult;
-                DateTime triggerTime = realResult.startTime.ToUniversalTime();
-                DateTime endTime = realResult.endTime.ToUniversalTime();
-                byte ruleID = Convert.ToByte(realResult.ruleId - 1);
+                DateTime triggerTime = ivaResult.startTime.ToUniversalTime();
+                DateTime endTime = ivaResult.endTime.ToUniversalTime();
+                byte ruleID = Convert.ToByte(ivaResult.ruleId - 1);
                 string ruleType = "unknown";
                 if (ruleID >= 0 && ruleset.ContainsKey(ruleID))
                 {
                     ruleType = ruleset[ruleID].TypeName;
                 }
-                string _Title = "#" + realResult.ruleId + " - " + realResult.ruleName + " | " +  ruleType;
+                string title = "#" + ivaResult.ruleId + " - " + ivaResult.ruleName + " | " +  ruleType;
 
-                Loging.SendLog(false, _activeSessionId.ToString() + " - Result Notification: " + obj.transactionID + ": " + _Title + " StartTime: " + realResult.startTime, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
+                Loging.SendLog(false, _activeSessionId.ToString() + " - Result Notification: " + obj.transactionID + ": " + title + " StartTime: " + ivaResult.startTime, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
 
                 if (triggerTime < this.SearchScope.From)
                 {
@@ -623,13 +620,13 @@ namespace RenviLor.SearchAgent
                 }
                 else
                 {
-                    IxdalinFSAResultData searchResult = new IxdalinFSAResultData(MakeId(_Title, fittingItem, triggerTime, endTime));
-                    searchResult.Title = _Title;
+                    IxdalinFSAResultData searchResult = new IxdalinFSAResultData(MakeId(title, fittingItem, triggerTime, endTime));
+                    searchResult.Title = title;
                     searchResult.Item = fittingItem;
                     searchResult.BeginTime = triggerTime.AddSeconds(-2);
                     searchResult.EndTime = endTime.AddSeconds(2);
                     searchResult.TriggerTime = triggerTime;
-                    searchResult.RNumber = realResult.ruleId;
+                    searchResult.RNumber = ivaResult.ruleId;
                     searchResult.RType = ruleType;
                     results.Add(searchResult);
                 }
@@ -674,10 +671,10 @@ namespace RenviLor.SearchAgent
             }
         }
 
-        private void OnFSSError(string arg1, string arg2)
+        private void OnFSSError(string message, string caption)
         {
-            this.FireErrorOccurredEvent(_activeSessionId, new CustomSearchError(arg2 + " " + arg1));
-            Loging.SendLog(true, arg2 + " " + arg1, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
+            this.FireErrorOccurredEvent(_activeSessionId, new CustomSearchError(caption + " " + message));
+            Loging.SendLog(true, caption + " " + message, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
             this.CancelCurrentSearch();
         }
 
@@ -858,24 +855,24 @@ namespace RenviLor.SearchAgent
                 }
                 catch (AggregateException ex)
                 {
-                    string _ex_out = "";
+                    string message = "";
                     for (Exception e = ex.InnerException; e != null; e = e.InnerException)
                     {
                         Console.Error.WriteLine(e.Message);
-                        _ex_out += e.Message + "\n";
+                        message += e.Message + "\n";
                     }
-                    FireErrorOccurredEvent(_activeSessionId, new CustomSearchError("Search process: " +_ex_out));
+                    FireErrorOccurredEvent(_activeSessionId, new CustomSearchError("Search process: " +message));
                 }
                 ivaFilter.FireStopRequest();
                 return;
             }
         }
 
-        private void ExecuteSearch(FilterValue_IVA ivaFilter, FilterValue_Rule selecionFilter)
+        private void ExecuteSearch(FilterValue_IVA ivaFilter, FilterValue_Rule selectionFilter)
         {
-            if (selecionFilter != null)
+            if (selectionFilter != null)
             {
-                selecionFilter.ClearRuleFilter();
+                selectionFilter.ClearRuleFilter();
             }
             int count = 0;
             
@@ -895,11 +892,11 @@ namespace RenviLor.SearchAgent
             }
 
             this._vcdssProcess.StandardInput.WriteLine(_myCurrentGuid.ToString() + ":" + Guid.NewGuid().ToString());
-            if (selecionFilter != null)
+            if (selectionFilter != null)
             {
-                if (selecionFilter.AvailableRules?.Count > 0)
+                if (selectionFilter.AvailableRules?.Count > 0)
                 {
-                    selecionFilter.FireAvailableRules();
+                    selectionFilter.FireAvailableRules();
                 }
             }
         }
