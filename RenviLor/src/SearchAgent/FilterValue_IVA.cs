@@ -142,10 +142,8 @@ namespace RenviLor.SearchAgent
 		/// </summary>
 		public override string Serialize()
 		{
-			string s = "";
-
 			// Deserialize rejects data without this exact marker, so change both together.
-			s = "<Name>IXDALIN-IVA-FILTER1</Name>";
+			string s = "<Name>IXDALIN-IVA-FILTER1</Name>";
 			s = s + "<Status>" + System.Security.SecurityElement.Escape(Status) + "</Status>";
             s = s + "<UseSingleConfig>" + UseSingleConfig + "</UseSingleConfig>";
             if(SingleConfig != null) {
@@ -181,54 +179,54 @@ namespace RenviLor.SearchAgent
 		/// </summary>
 		public override bool Deserialize(string data)
 		{
-            System.Xml.XmlReaderSettings localNameReaderSettings = new System.Xml.XmlReaderSettings();
-            localNameReaderSettings.ConformanceLevel = System.Xml.ConformanceLevel.Fragment;
-            localNameReaderSettings.IgnoreWhitespace = true;
-            localNameReaderSettings.IgnoreComments = true;
-            var extremelyLocalNameReader = System.Xml.XmlReader.Create(new StringReader(data), localNameReaderSettings);
+            System.Xml.XmlReaderSettings readerSettings = new System.Xml.XmlReaderSettings();
+            readerSettings.ConformanceLevel = System.Xml.ConformanceLevel.Fragment;
+            readerSettings.IgnoreWhitespace = true;
+            readerSettings.IgnoreComments = true;
+            var reader = System.Xml.XmlReader.Create(new StringReader(data), readerSettings);
 
             try
             {
                 Item key = null;
-                while (extremelyLocalNameReader.Read())
+                while (reader.Read())
                 {
-                    if (extremelyLocalNameReader.IsStartElement())
+                    if (reader.IsStartElement())
                     {
-                        switch (extremelyLocalNameReader.Name)
+                        switch (reader.Name)
                         {
                             case "Name":
-                                extremelyLocalNameReader.Read();
-                                if (extremelyLocalNameReader.Value != "IXDALIN-IVA-FILTER1")
+                                reader.Read();
+                                if (reader.Value != "IXDALIN-IVA-FILTER1")
                                     return false;
                                 break;
                             case "Status":
-                                extremelyLocalNameReader.Read();
-                                Status = extremelyLocalNameReader.Value;
+                                reader.Read();
+                                Status = reader.Value;
                                 break;
                             case "UseSingleConfig":
-                                extremelyLocalNameReader.Read();
-                                UseSingleConfig = Convert.ToBoolean(extremelyLocalNameReader.Value);
+                                reader.Read();
+                                UseSingleConfig = Convert.ToBoolean(reader.Value);
                                 break;
                             case "SingleConfig":
-                                extremelyLocalNameReader.Read();
-                                SingleConfig = Convert.FromBase64String(extremelyLocalNameReader.Value);
+                                reader.Read();
+                                SingleConfig = Convert.FromBase64String(reader.Value);
                                 break;
                             case "AvailableCameras":
                                 // Restored cameras replace the current map rather than merging
                                 // into it.
                                 AvailableCameras.Clear();  
-                                using (XmlReader extremelyLocalNameReader1 = extremelyLocalNameReader.ReadSubtree())
+                                using (XmlReader cameraReader = reader.ReadSubtree())
                                 {
-                                    while (extremelyLocalNameReader1.Read())
+                                    while (cameraReader.Read())
                                     {
-                                        if (extremelyLocalNameReader1.IsStartElement())
+                                        if (cameraReader.IsStartElement())
                                         {
-                                            switch (extremelyLocalNameReader1.Name)
+                                            switch (cameraReader.Name)
                                             {
                                                 case "MSItem":
-                                                    extremelyLocalNameReader1.Read();
-                                                    var bas64StringItem = Convert.FromBase64String(extremelyLocalNameReader1.Value);
-                                                    var valueItemDecoded = Encoding.Unicode.GetString(bas64StringItem);
+                                                    cameraReader.Read();
+                                                    var itemBytes = Convert.FromBase64String(cameraReader.Value);
+                                                    var valueItemDecoded = Encoding.Unicode.GetString(itemBytes);
                                                     var item = Item.Deserialize(valueItemDecoded);
                                                     // Each camera starts with new config and handler
                                                     // objects that the following elements fill in. A
@@ -237,9 +235,9 @@ namespace RenviLor.SearchAgent
                                                     key = item;
                                                     break;
                                                 case "MSItemMeta":
-                                                    extremelyLocalNameReader1.Read();
-                                                    var bas64StringItemMeta = Convert.FromBase64String(extremelyLocalNameReader1.Value);
-                                                    var valueItemMetaDecoded = Encoding.Unicode.GetString(bas64StringItemMeta);
+                                                    cameraReader.Read();
+                                                    var itemMetaBytes = Convert.FromBase64String(cameraReader.Value);
+                                                    var valueItemMetaDecoded = Encoding.Unicode.GetString(itemMetaBytes);
                                                     // Fields that appear before any MSItem are ignored.
                                                     if (key != null)
                                                     {
@@ -247,31 +245,31 @@ namespace RenviLor.SearchAgent
                                                     }
                                                     break;
                                                 case "IsActive":
-                                                    extremelyLocalNameReader1.Read();
+                                                    cameraReader.Read();
                                                     if (key != null)
                                                     {
-                                                        AvailableCameras[key].IsActive = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                        AvailableCameras[key].IsActive = Convert.ToBoolean(cameraReader.Value);
                                                     }
                                                     break;
                                                 case "IsEnabled":
-                                                    extremelyLocalNameReader1.Read();
+                                                    cameraReader.Read();
                                                     if (key != null)
                                                     {
-                                                        AvailableCameras[key].IsEnabled = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                        AvailableCameras[key].IsEnabled = Convert.ToBoolean(cameraReader.Value);
                                                     }
                                                     break;
                                                 case "Config":
-                                                    extremelyLocalNameReader1.Read();
+                                                    cameraReader.Read();
                                                     if(key != null)
                                                     {
-                                                        AvailableCameras[key].IvaSearch.SearchConfig = Convert.FromBase64String(extremelyLocalNameReader1.Value);
+                                                        AvailableCameras[key].IvaSearch.SearchConfig = Convert.FromBase64String(cameraReader.Value);
                                                     }
                                                     break;
                                                 case "InSearchQueue":
-                                                    extremelyLocalNameReader1.Read();
+                                                    cameraReader.Read();
                                                     if (key != null)
                                                     {
-                                                        AvailableCameras[key].IvaSearch.InSearchQueue = Convert.ToBoolean(extremelyLocalNameReader1.Value);
+                                                        AvailableCameras[key].IvaSearch.InSearchQueue = Convert.ToBoolean(cameraReader.Value);
                                                     }
                                                     break;
                                                     default:
@@ -283,7 +281,7 @@ namespace RenviLor.SearchAgent
                                 break;
                             default:
                                 // An unknown top-level element is skipped by one extra read.
-                                extremelyLocalNameReader.Read();
+                                reader.Read();
                                 break;
                         }
                     }
