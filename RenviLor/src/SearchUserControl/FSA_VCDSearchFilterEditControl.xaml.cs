@@ -328,10 +328,10 @@ namespace RenviLor.SearchUserControl
             // was selected is unchecked again when another camera is selected.
             foreach (CheckedCollectionItem item in this._lbCamera.Items)
             {
-                if (item.ImplcitCheck)
+                if (item.ImplicitCheck)
                 {
                     item.IsChecked = false;
-                    item.ImplcitCheck = false;
+                    item.ImplicitCheck = false;
                     break;
                 }
             }
@@ -340,7 +340,7 @@ namespace RenviLor.SearchUserControl
             // being edited always counts as selected.
             if (!(this._lbCamera.SelectedItem as CheckedCollectionItem).IsChecked)
             {
-                (this._lbCamera.SelectedItem as CheckedCollectionItem).ImplcitCheck = true;
+                (this._lbCamera.SelectedItem as CheckedCollectionItem).ImplicitCheck = true;
                 (this._lbCamera.SelectedItem as CheckedCollectionItem).IsChecked = true;
             }
 
@@ -690,12 +690,12 @@ namespace RenviLor.SearchUserControl
             /// notifications for them too.
             /// </summary>
             public Visibility LabelVisibility => NoMetadata == "" ? Visibility.Visible : Visibility.Collapsed;
-            public bool ImplcitCheck { get; set; }
+            public bool ImplicitCheck { get; set; }
             public bool IsEnabled { get { return _isEnabled; } set { _isEnabled = value; OnPropertyChanged("IsEnabled"); OnPropertyChanged("Styling"); } }
             /// <summary>
             /// Italic marks a camera that is disabled or has no metadata in the search scope.
             /// </summary>
-            public System.Windows.FontStyle Styling => (IsEnabled == true && NoMetadata == "") ? FontStyles.Normal : FontStyles.Italic;
+            public System.Windows.FontStyle Styling => (IsEnabled && NoMetadata == "") ? FontStyles.Normal : FontStyles.Italic;
             public event PropertyChangedEventHandler PropertyChanged;
 
             private void OnPropertyChanged(string property)
