@@ -32,6 +32,7 @@ namespace SolleFen.Core
         public bool IsInErrorState { get; private set; }
 
         private AutoResetEvent _waitHandle = new AutoResetEvent(false);
+        private volatile bool _finished;
 
         public AsyncSearchWorker(FSS.FSAPI fssClient, Uri searchUrl, DateTimeOffset startTime, DateTimeOffset endTime, ASearchHandler searchHandler, byte[] config = null)
         {
@@ -65,11 +66,11 @@ namespace SolleFen.Core
             // an analytics search with Config.
             if (SearchHandler.Name == "Config Search")
             {
-                task = FssClient.StartConfigSearch(SearchUrl, StartTime.UtcDateTime, EndTime.UtcDateTime, SearchHandler.CancellationToken, SearchHandler.OnNotification);
+                task = FssClient.StartConfigSearch(SearchUrl, StartTime.UtcDateTime, EndTime.UtcDateTime, SearchHandler.CancellationToken, OnNotification);
             }
             else 
             {
-                task = FssClient.StartIVASearch(SearchUrl, StartTime.UtcDateTime, EndTime.UtcDateTime, Config, SearchHandler.CancellationToken, SearchHandler.OnNotification);
+                task = FssClient.StartIVASearch(SearchUrl, StartTime.UtcDateTime, EndTime.UtcDateTime, Config, SearchHandler.CancellationToken, OnNotification);
             }
             try
             {
@@ -81,7 +82,7 @@ namespace SolleFen.Core
                 SearchHandler.transactionID = SearchResult.m_transactionID;
                 // Polls once a second so a timeout is seen even when SignalResult is never called.
                 // SignalResult only shortens the current wait.
-                while (!CancellationPending)
+                while (!CancellationPending && !_finished)
                 {
                     _waitHandle.WaitOne(1000);
                     if (SearchHandler.SearchTimeout)
@@ -110,6 +111,21 @@ namespace SolleFen.Core
                 }
                 RaiseError?.Invoke("Can not execute forensic search.\n" + message, "Forensic search");
                 IsInErrorState = true;
+            }
+        }
+
+        /// <summary>
+        /// Hands the search's notifications to the handler. Its finished notification also ends the
+        /// wait, since it can come before SearchResult holds the transaction id that
+        /// FSSClientWrapper matches it by.
+        /// </summary>
+        private void OnNotification(FSS.INotification notification)
+        {
+            SearchHandler.OnNotification(notification);
+            if (notification is FSS.SearchFinishedNotification)
+            {
+                _finished = true;
+                SignalResult();
             }
         }
 
